@@ -1,0 +1,40 @@
+using CommunityToolkit.Mvvm.Messaging;
+using RealEstatePOS.ViewModels.Messages;
+using System.Collections.Concurrent;
+using System.Reactive.Subjects;
+using static RealEstatePOS.Classes.Constants;
+
+namespace RealEstatePOS.IOC
+{
+    /// <summary>
+    /// App-wide state kept as one singleton, registered in DIContainer.
+    /// </summary>
+    public class AppStateService : IAppStateService
+    {
+        public ISubject<Models.ParticipantsInfo> SignerInfosSub { get; set; }
+        private Models.ParticipantsInfo _CurrentParticipants;
+        public Models.ParticipantsInfo CurrentParticipants
+        {
+            get
+            {
+                return _CurrentParticipants;
+            }
+            // Every assignment is pushed to SignerInfosSub, so the subject must be set before this
+            // property is first assigned.
+            set
+            {
+                _CurrentParticipants = value;
+                SignerInfosSub.OnNext(_CurrentParticipants);
+            }
+        }
+
+        public string CurrentDocumentType { get; set; }
+
+        public WorkingMode CurrentWorkingMode { get; set; }
+
+        /// <summary>
+        /// Has no setter outside this class and is not assigned here, so it stays null.
+        /// </summary>
+        public ConcurrentDictionary<string, string> ModifiedFiles { get; private set; }
+    }
+}

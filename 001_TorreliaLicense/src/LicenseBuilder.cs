@@ -43,10 +43,10 @@ namespace Torrelia.License
             LicenseRequest = new LicenseRequest();
             _cryptoHandler = new CryptoHandler(logD, logE);
             _serializeHandler = new JsonHandler();
-            _lmsLicenseHandler = new LmsLicenseHandler();
+            _lmsLicenseHandler = new LmsLicenseHandler(logD);
             _dbPath = !string.IsNullOrEmpty(storagePath) ? storagePath : Directory.GetCurrentDirectory();
             _dbPath = Path.Combine(_dbPath, LMS_DB_NAME);
-            _dbConnector = new LiteDbConnector(productID, _dbPath, _logDebug, isShareable);
+            _dbConnector = new LiteDbConnector(productID, _dbPath, logD, isShareable);
             _productID = productID;
             _logError = logE;
             _logDebug = logD;
@@ -599,6 +599,8 @@ namespace Torrelia.License
                     var result = resetProperty(key, property);
                     if (result != UpdateKeyResult.Success)
                         throw new Exception($"Torrelia.License | Failed to reset property '{key}': {result}");
+                    property.LastResetDateTime = DateTime.UtcNow;
+                    property.Usage = 0;
                 }
                 _logDebug.Invoke($"Torrelia.License | Before UpdateProperty - Max Usage: {property.Value}, Current Usage: {property.Usage}");
                 UpdateKeyResult result_2 = updateProperty(key, input, property);
@@ -623,6 +625,8 @@ namespace Torrelia.License
                         var resetResult = resetProperty(key, property, isShareable: true);
                         if (resetResult != UpdateKeyResult.Success)
                             return UpdateKeyResult.FailedToUpdate;
+                        property.LastResetDateTime = DateTime.UtcNow;
+                        property.Usage = 0;
                     }
 
                     _logDebug.Invoke($"Torrelia.License (shareable) | Before UpdateProperty - Max Usage: {property.Value}, Current Usage: {property.Usage}");
@@ -1129,67 +1133,6 @@ namespace Torrelia.License
         }
 
 
-        private enum ValidResetPeriod
-        {
-            Never = 0,
-            Week = 1,
-            Month = 2,
-            Year = 3
-        }
-
-        private TimeSpan string2Time(string resetsEvery)
-        {
-            var periodString = resetsEvery.ToLower();
-            var period = ValidResetPeriod.Never;
-            var number = -1;
-
-            // minimal requirement:
-            // 1 digit followed by a letter
-            var match = Regex.Match(periodString, @"(^\d+)(\s+)?([wmy])");
-            if (match.Success)
-            {
-                var amount = match.Groups[1].Value;
-                var letter = match.Groups[3].Value;
-                _logDebug.Invoke("Torrelia.License | regex matches for [" + periodString + "], Period of time: " + letter + ", Number of periods: " + amount + ".");
-
-                number = Convert.ToInt32(amount);
-
-                if (letter == "w")
-                    period = ValidResetPeriod.Week;
-                else if (letter == "m")
-                    period = ValidResetPeriod.Month;
-                else if (letter == "y")
-                    period = ValidResetPeriod.Year;
-            }
-
-            if (period == ValidResetPeriod.Never)
-            {
-                _logDebug.Invoke("Torrelia.License | failed to find valid TimeSpan value for [" + periodString + "].");
-                return TimeSpan.MaxValue;
-            }
-
-            try
-            {
-                var now = DateTime.UtcNow;
-                var update = now;
-                switch (period)
-                {
-                    case ValidResetPeriod.Week:
-                        update = now.AddDays((number * 7));
-                        return update.Subtract(now);
-                    case ValidResetPeriod.Month:
-                        update = now.AddMonths(number);
-                        return update.Subtract(now);
-                    case ValidResetPeriod.Year:
-                        update = now.AddYears(number);
-                        return update.Subtract(now);
-                }
-            }
-            catch { /* ignore errors */ }
-
-            return TimeSpan.MaxValue;
-        }
-
         private bool needsResetPropertyUsage(LicensePropertyDB property)
         {
             _logDebug.Invoke("Torrelia.License | Searching for property: " + property.Key + ", resets every: " + property.ResetsEvery + ".");
@@ -1197,7 +1140,7 @@ namespace Torrelia.License
             if (property.ResetsEvery == null)
                 return false;
 
-            TimeSpan resetsEvery = string2Time(property.ResetsEvery);
+            TimeSpan resetsEvery = _lmsLicenseHandler.String2Time(property.ResetsEvery);
             if (resetsEvery != TimeSpan.MaxValue)
             {
                 var now = DateTime.UtcNow;

@@ -7,15 +7,16 @@ namespace Torrelia.License.Models.Times
     class TimeHandler
     {
         /// <summary>
-        /// Reads the time from the Date header of a web response, with a one-second timeout. On any
-        /// failure it falls back to the local UTC clock. DateTime.Parse on an RFC 1123 header gives
+        /// Reads the time from the Date header of a web response, with a one-second timeout. The
+        /// address is the setting TORRELIA_TIME_URL (an environment variable), by default Google's
+        /// home page. On any failure it falls back to the local UTC clock. DateTime.Parse on an RFC 1123 header gives
         /// local time, not UTC, so the two paths can differ in Kind.
         /// </summary>
         public static DateTime GetDateTime()
         {
             try
             {
-                var myHttpWebRequest = (HttpWebRequest)WebRequest.Create("https://www.google.com");
+                var myHttpWebRequest = (HttpWebRequest)WebRequest.Create(Environment.GetEnvironmentVariable("TORRELIA_TIME_URL") ?? "https://www.google.com");
                 myHttpWebRequest.Timeout = 1000;
                 using (WebResponse response = myHttpWebRequest.GetResponse())
                 {

@@ -1,0 +1,39 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+
+namespace RealEstatePOS.Tests
+{
+    /// <summary>
+    /// The stand-ins the tests talk to, started once on 127.0.0.1; the time source is pointed at
+    /// the licence server stand-in.
+    /// </summary>
+    public static class LocalServers
+    {
+        public static readonly string LicenseServerUrl;
+
+        static LocalServers()
+        {
+            LicenseServerUrl = $"http://127.0.0.1:{FreePort()}";
+            LicenseServer.LicenseServerStub.Start(LicenseServerUrl + "/");
+            Environment.SetEnvironmentVariable("TORRELIA_TIME_URL", LicenseServerUrl + "/");
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static string TempFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "repos-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+    }
+}

@@ -1,5 +1,4 @@
 using System;
-using com.torlator.ppcp4;
 using System.Runtime.InteropServices;
 
 namespace PDFSigningApp

@@ -51,8 +51,8 @@ namespace PDFSigningApp.Classes
         /// </summary>
         private static bool AreSubjectsEqual(Org.BouncyCastle.Asn1.X509.X509Name source, Org.BouncyCastle.Asn1.X509.X509Name dest)
         {
-            System.Collections.ArrayList sOids = source.GetOids();
-            System.Collections.ArrayList dOids = dest.GetOids();
+            var sOids = source.GetOidList();
+            var dOids = dest.GetOidList();
 
             //1. First validate count
             if (sOids.Count != dOids.Count)
@@ -77,8 +77,8 @@ namespace PDFSigningApp.Classes
             {
                 try
                 {
-                    var sValues = source.GetValues(oid);
-                    var dValues = dest.GetValues(oid);
+                    var sValues = source.GetValueList(oid);
+                    var dValues = dest.GetValueList(oid);
 
                     //5. Of course count for each OID should also match
                     if (sValues.Count != dValues.Count)
@@ -135,7 +135,7 @@ namespace PDFSigningApp.Classes
         /// </summary>
         internal static int GetSigSize(X509Certificate2 xcer, HashAlgorithm hashAlg, bool tsa, string tsaServer)
         {
-            var arr = s_cachedSizes.Where(a => a.Cert.Thumbprint == xcer.Thumbprint && a.Tsa == tsa && a.HashAlg == hashAlg.GetType().Name).ToArray();
+            var arr = s_cachedSizes.Where(a => a.Cert.Thumbprint == xcer.Thumbprint && a.Tsa == tsa && a.HashAlg == hashAlg.GetType().FullName).ToArray();
             if (arr.Length == 0)
             {
                 return DEFAULT_SIG_SIZE;
@@ -150,13 +150,13 @@ namespace PDFSigningApp.Classes
         /// </summary>
         internal static void SetSigSize(X509Certificate2 xcer, HashAlgorithm hashAlg, bool tsa, string tsaServer, int size)
         {
-            var arr = s_cachedSizes.Where(a => a.Cert.Thumbprint == xcer.Thumbprint && a.Tsa == tsa && a.HashAlg == hashAlg.GetType().Name).ToArray();
+            var arr = s_cachedSizes.Where(a => a.Cert.Thumbprint == xcer.Thumbprint && a.Tsa == tsa && a.HashAlg == hashAlg.GetType().FullName).ToArray();
             if (arr.Length == 0)
             {
                 s_cachedSizes.Add(new SignatureAttributes()
                 {
                     Cert = xcer,
-                    HashAlg = hashAlg.GetType().Name,
+                    HashAlg = hashAlg.GetType().FullName,
                     Size = size + SIG_MARGIN_SIZE,
                     Tsa = tsa
                 });

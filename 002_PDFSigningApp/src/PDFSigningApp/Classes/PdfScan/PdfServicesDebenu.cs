@@ -683,9 +683,9 @@ namespace PDFSigningApp.Classes.PdfScan
       //PNG
       var imageType = Encoding.ASCII.GetString(image, 0, 4);
       if (imageType.EndsWith(@"png", StringComparison.InvariantCultureIgnoreCase))
-        pdflib.AddImageFromString(image, (int)ImageFormat.IFF_PNG);
+        imgIdx = pdflib.AddImageFromString(image, (int)ImageFormat.IFF_PNG);
       else
-        pdflib.AddImageFromString(image, (int)ImageFormat.IFF_UNKNOWN);
+        imgIdx = pdflib.AddImageFromString(image, (int)ImageFormat.IFF_UNKNOWN);
       pdflib.SelectImage(imgIdx);
       var resX = pdflib.ImageHorizontalResolution();
       var resY = pdflib.ImageVerticalResolution();
@@ -725,6 +725,7 @@ namespace PDFSigningApp.Classes.PdfScan
       //merge all files into single pdf
       var retFile = TempFile.New();
       var mergedFileList = pdflib.MergeFileList("MergedList", (string)retFile);
+      pdflib.ClearFileList("MergedList");
       // The merge result is taken as a count, and anything below the number of inputs is treated
       // as failure.
       if (mergedFileList < documents.Count)
@@ -905,6 +906,8 @@ namespace PDFSigningApp.Classes.PdfScan
             var row = new List<string>();
             while (csvReader.ReadRow(row))
             {
+              if (row.Count < 11)
+                continue;
               // The last CSV column holds the text; columns 5, 6, 9 and 10 supply the coordinates
               // used below.
               var text = row[row.Count - 1];

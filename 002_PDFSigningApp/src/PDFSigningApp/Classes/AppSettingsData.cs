@@ -430,5 +430,30 @@ namespace PDFSigningApp.Classes
         {
             get => AS("pdfsignapp.commentDefaultFont") ?? "Arial";
         }
+
+        /// <summary>
+        /// appSettings - pdfsignapp.placeholder.keywords - ';' separated patterns of signature
+        /// placeholders, the first group naming the field; by default an ID number between ##.
+        /// </summary>
+        public static List<string> PlaceholderKeywords
+        {
+            get => (AS("pdfsignapp.placeholder.keywords") ?? "##.{0,3}?([0-9]{1,10}).{0,3}##").Split(';').Where(s => !string.IsNullOrEmpty(s)).ToList();
+        }
+
+        /// <summary>
+        /// appSettings - pdfsignapp.placeholder.prefixes - ';' separated starts of placeholders; "##" by default.
+        /// </summary>
+        public static List<string> PlaceholderPrefixes
+        {
+            get => (AS("pdfsignapp.placeholder.prefixes") ?? "##").Split(';').Where(s => !string.IsNullOrEmpty(s)).ToList();
+        }
+
+        /// <summary>
+        /// appSettings - pdfsignapp.placeholder.suffixes - ';' separated ends of placeholders; "##" by default.
+        /// </summary>
+        public static List<string> PlaceholderSuffixes
+        {
+            get => (AS("pdfsignapp.placeholder.suffixes") ?? "##").Split(';').Where(s => !string.IsNullOrEmpty(s)).ToList();
+        }
     }
 }

@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using iTextSharp.text.pdf;
+using PDFSigningApp;
+using PDFSigningApp.Classes;
+using PDFSigningApp.Classes.PdfScan;
+using PDFSigningApp.Primitives;
+using Xunit;
+
+namespace RealEstatePOS.Tests.Pdf
+{
+    /// <summary>
+    /// C12: the IPdf2Img service and the WFController helpers, behind the library's check.
+    /// </summary>
+    [Collection("pdf library")]
+    public class Pdf2ImgTests
+    {
+        private readonly IPdf2Img _service;
+        private readonly byte[] _contract = TestPdfs.Contract();
+
+        public Pdf2ImgTests()
+        {
+            TestPdfs.Services();
+            _service = new Pdf2Img();
+        }
+
+        /// <summary>
+        /// A scan result with the file's page offset; made without its image lists, which are WPF
+        /// types that do not load here.
+        /// </summary>
+        private static ScanResult Scan(string docId, int offset)
+        {
+            var scan = (ScanResult)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(ScanResult));
+            scan.FileRefOffsets = new Dictionary<string, int> { [docId] = offset };
+            return scan;
+        }
+
+        [Fact]
+        public void C12_placeholders_become_signature_fields_named_by_the_callback_and_text_values_are_set()
+        {
+            var pdf = TestPdfs.Lines("Buyer ##123456782## signs", "Seller ## 987654321 ## signs");
+            List<string> found = null;
+
+            var result = WFController.SSetPDFSignaturesFromPlaceholders(pdf, new[] { "##.{0,3}?([0-9]{1,10}).{0,3}##" }, new[] { "##" }, new[] { "##" }, positions =>
+            {
+                found = positions.Select(p => p.Name).ToList();
+                positions.ForEach(p => p.Name = "signer_" + p.Name);
+                return positions;
+            });
+
+            Assert.Equal(new[] { "123456782", "987654321" }, found);
+            Assert.Equal(new[] { "signer_123456782", "signer_987654321" }, WFController.SGetSignatureFieldNames(result, false));
+            var seller = new PdfReader(result).AcroFields.GetFieldPositions("signer_987654321");
+            Assert.Equal(2, (int)seller[0]);
+            Assert.InRange(seller[2], 765, 775);
+            Assert.InRange(seller[4], 775, 790);
+
+            Assert.True(WFController.SSetTextFieldValues(_contract, new[] { "name" }, new[] { "Noa" }, out byte[] filled));
+            Assert.True(_service.GetTextFieldValues(filled, new List<string> { "name" }, out string[] values));
+            Assert.Equal(new[] { "Noa" }, values);
+        }
+
+        [Fact]
+        public void An_unknown_field_name_and_a_PDF_without_placeholders_change_nothing()
+        {
+            Assert.False(WFController.SSetTextFieldValues(_contract, new[] { "nobody" }, new[] { "x" }, out byte[] unchanged));
+            Assert.Same(_contract, unchanged);
+            Assert.False(_service.GetTextFieldValues(_contract, new List<string> { "nobody" }, out _));
+
+            var plain = TestPdfs.Lines("No placeholder here");
+            bool called = false;
+            Assert.Same(plain, WFController.SSetPDFSignaturesFromPlaceholders(plain, null, null, null, p => { called = true; return p; }));
+            Assert.False(called);
+        }
+
+        [Fact]
+        public void Fields_are_placed_in_pixels_of_the_page_images_after_the_file_offset()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, _contract);
+            var file = new FileRef2Path("doc", path);
+            var scan = Scan("doc", 3);
+
+            var signature = Assert.Single(_service.GetSignatureFields(file, scan));
+            var text = Assert.Single(_service.GetTextFields(file, scan));
+            var checkbox = Assert.Single(Assert.Single(_service.GetCheckBoxFields(file, scan)).Fields);
+            File.Delete(path);
+
+            double scale = 96 / 72.0;
+            Assert.Equal(("seller", 4), (signature.Name, signature.Page));
+            Assert.Equal(595 * scale, signature.PicWidth, 1);
+            Assert.Equal(72 * scale, signature.X1, 1);
+            Assert.Equal((842 - 480) * scale, signature.Y1, 1);
+            Assert.Equal(200 * scale, signature.Width, 1);
+            Assert.Equal(("name", "Dana", 4), (text.Name, text.Text, text.Page));
+            Assert.Equal(("agree", true, "Yes"), (checkbox.Name, checkbox.IsChecked, checkbox.Subname));
+        }
+
+        [Fact]
+        public void Field_values_and_checkbox_states_are_written()
+        {
+            var text = new TextFieldPosition { Name = "name", Text = "Noa", Page = 1 };
+            var box = new CheckBoxGroup { Name = "agree", Fields = { new CheckBoxFieldPosition { Name = "agree", Subname = "Yes", IsChecked = false } } };
+
+            Assert.True(_service.SetFieldValues(_contract, 0, new List<TextFieldPosition> { text }, new List<CheckBoxGroup> { box }, out byte[] filled));
+
+            var form = new PdfReader(filled).AcroFields;
+            Assert.Equal(("Noa", "Off"), (form.GetField("name"), form.GetField("agree")));
+        }
+
+        [Fact]
+        public void A_signed_PDF_verifies_with_the_certificate()
+        {
+            using (var rsa = RSA.Create(2048))
+            {
+                var request = new CertificateRequest("CN=Dana Lawyer", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                var certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+                certificate = new X509Certificate2(certificate.Export(X509ContentType.Pfx, "pw"), "pw", X509KeyStorageFlags.Exportable);
+
+                var signed = _service.SignPDF(_contract, TestPdfs.Png(20, 10), ImageFormat.IFF_PNG, 0, 0, 0, 0, 1, new[] { "seller" }, false, certificate, DigestAlgorithm.SHA256, null);
+
+                var form = new PdfReader(signed).AcroFields;
+                Assert.Contains("seller", form.GetSignatureNames());
+                var pkcs7 = form.VerifySignature("seller");
+                Assert.True(pkcs7.Verify());
+                Assert.Equal("Dana Lawyer", PdfPkcs7.GetSubjectFields(pkcs7.SigningCertificate).GetField("CN"));
+                Assert.True(form.SignatureCoversWholeDocument("seller"));
+            }
+        }
+
+        [Fact]
+        public void A_named_comment_gets_its_image_on_its_own_page()
+        {
+            var pdf = TestPdfs.Lines("first", "second");
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, pdf);
+            var comment = Assert.Single(_service.GetComments(new FileRef2Path("doc", path), Scan("doc", 0)));
+            File.Delete(path);
+            Assert.Equal(("note1", "a note", 2), (comment.Name, comment.Text, comment.Page));
+
+            comment.Image = new MemoryStream(TestPdfs.Png(10, 10));
+            Assert.True(_service.SetNamedComments(pdf, new List<CommentPosition> { comment }, out byte[] result));
+
+            using (var document = UglyToad.PdfPig.PdfDocument.Open(result))
+            {
+                Assert.Empty(document.GetPage(1).GetImages());
+                var image = Assert.Single(document.GetPage(2).GetImages());
+                Assert.Equal((300, 500), ((int)image.BoundingBox.Left, (int)image.BoundingBox.Bottom));
+            }
+        }
+
+        [Fact]
+        public void Pages_are_rotated_removed_and_rendered_to_TIFF()
+        {
+            Assert.Equal(180, new PdfReader(_service.RotatePDF(_contract, 180)).GetPageRotation(2));
+            var reader = new PdfReader(_service.RemovePages(_contract, 2, 1));
+            Assert.Equal(1, reader.NumberOfPages);
+            Assert.Equal(new[] { (byte)'I', (byte)'I' }, _service.ConvertPdf2Tiff(_contract).Take(2));
+            Assert.Equal(1, new PdfReader(_service.ConvertImage2Pdf(TestPdfs.Png(30, 30))).NumberOfPages);
+        }
+
+        [Fact]
+        public void Signature_images_images_and_text_are_placed_and_found()
+        {
+            var images = _service.ExtractSignatureImages(_contract);
+            Assert.Equal(("seller", ImageFormat.IFF_PNG), (images.Single().Item3, images.Single().Item2));
+
+            var withImage = _service.AddImage2PDF(_contract, TestPdfs.Png(10, 10), 2, 100, 200, 50, 40);
+            using (var document = UglyToad.PdfPig.PdfDocument.Open(withImage))
+            {
+                var image = Assert.Single(document.GetPage(2).GetImages());
+                Assert.Equal((100, 842 - 240), ((int)Math.Round(image.BoundingBox.Left), (int)Math.Round(image.BoundingBox.Bottom)));
+            }
+
+            var withText = _service.AddText2PDF(_contract, "hello", 2, 100, 300, 200, 0, 12);
+            var hello = Assert.Single(_service.GetTextPosition(withText, "hello"));
+            Assert.Equal(2, hello.Page);
+            Assert.InRange(hello.X1, 99, 102);
+            Assert.InRange(hello.Y2, 300, 320);
+        }
+    }
+}

@@ -50,11 +50,12 @@ namespace PDFSigningApp
             mainGrid.Children.Add(StandaloneInkCanvas);
             btnOK.Click += (sender, args) =>
             {
-                // The bitmap is made before Close, while the canvas is still in the window's
+                // The bitmap is made before Hide, while the canvas is still in the window's
                 // visual tree. The event is raised without a null check, so OK throws if nothing
                 // has subscribed.
                 var bitmap = ConvertToBitmap(this.StandaloneInkCanvas);
-                this.Close();
+                this.StandaloneInkCanvas.Strokes.Clear();
+                this.Hide();
                 IClientSig_OkButtonClicked(bitmap, null);
             };
             btnCancel.Click += (sender, args) =>
@@ -62,7 +63,7 @@ namespace PDFSigningApp
                 // Strokes are cleared so a cancelled signature is not there when the window is
                 // shown again. Like OK, this raises its event without a null check.
                 this.StandaloneInkCanvas.Strokes.Clear();
-                this.Close();
+                this.Hide();
                 IClientSig_CancelButtonClicked();
             };
             this.BorderThickness = new Thickness(AppSettingsData.ClientBorderThickness);
@@ -133,7 +134,7 @@ namespace PDFSigningApp
 
        
 
-        private BitmapSource ConvertToBitmap(InkCanvas element)
+        internal static BitmapSource ConvertToBitmap(InkCanvas element)
         {
             // With no strokes there is nothing to crop, so null is returned and the OK handler
             // passes null to its subscribers.

@@ -242,7 +242,8 @@ namespace PDFSigningApp
       foreach (ContentControl cc in pnlViewer
         .Children
         .OfType<ContentControl>()
-        .Where(c => string.Format("{0}", c.Tag) == "SIGNATURE"))
+        .Where(c => string.Format("{0}", c.Tag) == "SIGNATURE")
+        .ToList())
       {
         SetSingleSignature(cc);
       }
@@ -477,7 +478,7 @@ namespace PDFSigningApp
           {
             // The red flash runs only when no default background and no per-field background are
             // set. An image background has no Background.Color to animate.
-            if (this._defaultSignatureBackground == null && !this._signature2background.ContainsKey(sigButton.Name))
+            if (this._defaultSignatureBackground == null && !this._signature2background.ContainsKey(((SignaturePosition)sigButton.Tag).Name))
             {
               ColorAnimation animation2 = new ColorAnimation(Colors.Red, Colors.White, new Duration(TimeSpan.FromSeconds(2)));
               Storyboard.SetTarget(animation2, sigButton);
@@ -675,9 +676,9 @@ namespace PDFSigningApp
         }), DispatcherPriority.ContextIdle);
       }
 
-      // Only fields created as new and without the new-signature prefix in the button name get a
+      // Only fields created as new and without the new-signature prefix in the field name get a
       // Delete menu. Delete acts only while the field is unsigned.
-      if (!sigButton.Name.StartsWith(AppSettingsData.NewSignaturePrefix) && sigPosition.IsNew)
+      if (!sigPosition.Name.StartsWith(AppSettingsData.NewSignaturePrefix) && sigPosition.IsNew)
       {
         sigButton.ContextMenu = new ContextMenu();
         var menu = new MenuItem() { Header = Properties.Resources.ResourceManager.GetString("DELETE", CultureInfo.CurrentCulture) };

@@ -75,6 +75,9 @@ namespace PDFSigningApp
             {
                 // This continuation runs on the UI thread, so it may touch controls; a faulted
                 // scan resets the control and reports failure instead of showing partial pages.
+                pdf2ImgService.ImageScanned -= Pdf2Img_ImageScanned;
+                pdf2ImgService.ScanProgress -= Pdf2Img_ScanProgress;
+
                 if (scanResultTask.IsFaulted)
                 {
                     log.Error(scanResultTask.Exception);
@@ -85,11 +88,6 @@ namespace PDFSigningApp
                 else
                 {
                     Classes.PdfScan.ScanResult scanResult = scanResultTask.Result;
-
-                    // Handlers are detached only on the success path; on a fault they stay
-                    // subscribed to the shared service.
-                    pdf2ImgService.ImageScanned -= Pdf2Img_ImageScanned;
-                    pdf2ImgService.ScanProgress -= Pdf2Img_ScanProgress;
 
                     _fileRefOffsets = scanResult.FileRefOffsets;
 
@@ -221,30 +219,39 @@ namespace PDFSigningApp
             // purpose: prevent multiple instances controller
             AcquireLock();
 
-            List<FileRef2Path> localFiles = new List<FileRef2Path>();
-
-            TextFieldsNotEditable = loadFilesData.TextFieldsReadonly;
-
-            foreach (var ref2Bytes in loadFilesData.Files)
+            try
             {
-                byte[] buffer = ref2Bytes.Bytes;
+                List<FileRef2Path> localFiles = new List<FileRef2Path>();
 
-                // If not in readonly mode
-                if( !(m_isReadonlySignature || m_isReadonlyTextBox || m_isReadonlyCheckBox))
+                TextFieldsNotEditable = loadFilesData.TextFieldsReadonly;
+
+                foreach (var ref2Bytes in loadFilesData.Files)
                 {
-                    buffer = SetPDFFieldsFromPlaceholders(buffer);
+                    byte[] buffer = ref2Bytes.Bytes;
+
+                    // If not in readonly mode
+                    if( !(m_isReadonlySignature || m_isReadonlyTextBox || m_isReadonlyCheckBox))
+                    {
+                        buffer = SetPDFFieldsFromPlaceholders(buffer);
+                    }
+
+                    // Each document is written to its own temp file because the scanner reads from a
+                    // path.
+                    string tpdf = pdf2ImgService.GetTempFile(".pdf");
+
+                    File.WriteAllBytes(tpdf, buffer);
+
+                    localFiles.Add(new FileRef2Path(ref2Bytes.DocId, tpdf));
                 }
 
-                // Each document is written to its own temp file because the scanner reads from a
-                // path.
-                string tpdf = pdf2ImgService.GetTempFile(".pdf");
-
-                File.WriteAllBytes(tpdf, buffer);
-
-                localFiles.Add(new FileRef2Path(ref2Bytes.DocId, tpdf));
+                LoadPDF(localFiles);
             }
-
-            LoadPDF(localFiles);
+            catch
+            {
+                // The load never started, so nothing else will release the lock.
+                ReleaseLock();
+                throw;
+            }
         }
 
         public event Action<string, BitmapSource> SignatureFieldSigned;

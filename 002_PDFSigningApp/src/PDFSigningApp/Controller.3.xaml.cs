@@ -1,14 +1,8 @@
-using com.torlator.ppcp4;
-using helperLib;
-using helperLib.constants;
-using helperLib.signing;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using log4net;
-using MobileCameraCapture;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PadLib.constants;
 using PDFSigningApp.Interfaces;
 using System;
 using System.Collections;

@@ -90,8 +90,7 @@ namespace PDFSigningApp
         }
 
         // A signature counts for this file when offset < Page <= offset + pageCount; e.g. offset
-        // 3, count 2 takes pages 4 and 5. GetNumOfUnsignedSignaturesEx uses offset <= Page <
-        // offset + count, so the two ranges differ by one page at each end.
+        // 3, count 2 takes pages 4 and 5, the same range GetNumOfUnsignedSignaturesEx counts.
         var docWithSigs = new FileRef2Bytes(file.DocId, buf)
         {
           OptionalSignaturesNum =
@@ -293,10 +292,15 @@ namespace PDFSigningApp
       else
       {
         log.Debug(string.Format("Extracting signature images, file size: {0}, acquire lock...", pdf.Length));
-        // The lock is not released if the extraction throws.
         AcquireLock();
-        imgs = pdf2ImgService.ExtractSignatureImages(pdf);
-        ReleaseLock();
+        try
+        {
+          imgs = pdf2ImgService.ExtractSignatureImages(pdf);
+        }
+        finally
+        {
+          ReleaseLock();
+        }
       }
 
       return imgs;
@@ -363,8 +367,8 @@ namespace PDFSigningApp
 
       var cnt = m_sig2Button.Select(a => a.Key).Count(a =>
         a.BitmapImageSource == null &&
-        a.Page >= pageOffset &&
-        a.Page < pageOffset + pageCount &&
+        a.Page > pageOffset &&
+        a.Page <= pageOffset + pageCount &&
         a.IsVisible);
 
       log.Debug(string.Format("GetNumOfUnsignedSignaturesEx, docId: {0}, result: {1}", docId, cnt));

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using helperLib;
 
 namespace PDFSigningApp
 {

@@ -1,6 +1,5 @@
 using log4net;
 using PDFSigningApp.Interfaces;
-using PDFSigningApp.Model;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -14,5 +14,8 @@ namespace PDFSigningApp.Interfaces {
     KIOSK_ON,
     KIOSK_OFF,
     AUTHENTICATED,
+    /// <summary>The connection to the tablet is open.</summary>
+    Connected,
+    Login = AUTHENTICATED,
   }
 }

@@ -275,11 +275,17 @@ namespace PDFSigningApp.Classes.WebSocket
 
     // IClientConnection
 
+    /// <summary>Sends the close; the reading side then ends and raises Closed.</summary>
     public void Disconnect()
     {
-      var socket = m_socket;
-      if (socket?.State == WebSocketState.Open)
-        socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(CONNECT_TIMEOUT_MS);
+      try
+      {
+        m_socket?.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait(CONNECT_TIMEOUT_MS);
+      }
+      catch (Exception ex)
+      {
+        log.Debug($"Close: {ex.Message}");
+      }
     }
 
     public void IsKioskMode() => Send(WSMessageType.GET_KIOSK_MODE);

@@ -1,0 +1,215 @@
+// Stand-in for the Android signing app on the tablet (a device that cannot be had here): a
+// WebSocket server on 127.0.0.1 that speaks the Controller's JSON messages
+// ({"Type": ..., "Data": {...}}). On connection it sends an auth challenge and, when it is
+// answered back, the AUTHENTICATED status; it reports its status when shown, hidden or asked for
+// kiosk mode, answers size and visibility requests, answers the signature window with a drawn
+// signature (SIG_OK, a PNG), the text window with text (TEXT_OK), and the camera with a picture
+// (PHOTO_IMAGE, a PNG). Every message it receives is kept in Received.
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace TabletApp
+{
+    public class TabletAppStub
+    {
+        public const string TypedText = "typed on the tablet";
+        private readonly HttpListener listener = new HttpListener();
+        private string challenge;
+        private string text = "";
+
+        public ConcurrentQueue<JObject> Received { get; } = new ConcurrentQueue<JObject>();
+
+        /// <summary>Listens on http://127.0.0.1:port/ and serves each connection in the background.</summary>
+        public TabletAppStub(int port)
+        {
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = await listener.GetContextAsync(); }
+                    catch (Exception) { return; }
+                    if (!context.Request.IsWebSocketRequest)
+                    {
+                        context.Response.StatusCode = 400;
+                        context.Response.Close();
+                        continue;
+                    }
+                    var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+                    _ = Task.Run(() => Serve(socket));
+                }
+            });
+        }
+
+        public void Stop() => listener.Close();
+
+        private async Task Serve(WebSocket socket)
+        {
+            challenge = Guid.NewGuid().ToString("N");
+            await Send(socket, "AUTH_CHALLENGE", new { Challenge = challenge });
+            var buffer = new byte[1 << 20];
+            var message = new StringBuilder();
+            try
+            {
+                while (socket.State == WebSocketState.Open)
+                {
+                    var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    if (result.MessageType == WebSocketMessageType.Close)
+                    {
+                        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                        break;
+                    }
+                    message.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                    if (!result.EndOfMessage)
+                        continue;
+                    var received = JObject.Parse(message.ToString());
+                    message.Clear();
+                    Received.Enqueue(received);
+                    await Answer(socket, (string)received["Type"], received["Data"] as JObject ?? new JObject());
+                }
+            }
+            catch (Exception)
+            {
+                // The Controller went away.
+            }
+        }
+
+        private async Task Answer(WebSocket socket, string type, JObject data)
+        {
+            switch (type)
+            {
+                case "AUTH_CHALLENGE":
+                    if ((string)data["Challenge"] == challenge)
+                        await Send(socket, "STATUS", new { Status = "AUTHENTICATED" });
+                    break;
+                case "SHOW": await Send(socket, "STATUS", new { Status = "CLIENT_DOC_SHOWN" }); break;
+                case "HIDE": await Send(socket, "STATUS", new { Status = "CLIENT_DOC_HIDDEN" }); break;
+                case "GET_KIOSK_MODE": await Send(socket, "STATUS", new { Status = "KIOSK_OFF" }); break;
+                case "GET_SIG_WIDTH": await Send(socket, "GET_WIDTH", new { Value = 800.0 }); break;
+                case "GET_SIG_HEIGHT": await Send(socket, "GET_HEIGHT", new { Value = 400.0 }); break;
+                case "GET_SIG_IS_VISIBLE": await Send(socket, "GET_IS_VISIBLE", new { Value = true }); break;
+                case "SHOW_CLIENT_SIG":
+                    // The signer draws: the strokes go live, then OK with the picture.
+                    await Send(socket, "SET_LINE", new { X1 = 10.0, Y1 = 40.0, X2 = 190.0, Y2 = 40.0 });
+                    await Send(socket, "SIG_OK", new { Image = Convert.ToBase64String(Png(200, 80, (x, y) => Math.Abs(y - 40 - 25 * Math.Sin(x / 20.0)) < 2)), BioData = "10,40;190,40" });
+                    break;
+                case "GET_SIG_CANVAS_IMAGE":
+                    await Send(socket, "GET_SIG_CANVAS_IMAGE", new { Image = Convert.ToBase64String(Png(200, 80, (x, y) => Math.Abs(y - 40 - 25 * Math.Sin(x / 20.0)) < 2)), BioData = "10,40;190,40" });
+                    break;
+                case "SHOW_CLIENT_TEXT":
+                    text = (string)data["Text"] ?? "";
+                    await Send(socket, "TEXT_OK", new { Text = TypedText });
+                    break;
+                case "TEXT_CHANGED":
+                    if (data["Text"] == null)
+                        await Send(socket, "TEXT_CHANGED", new { Text = text });
+                    else
+                        text = (string)data["Text"];
+                    break;
+                case "OPEN_CAMERA": await Send(socket, "STATUS", new { Status = "CAMERA_OPENED" }); break;
+                case "CLOSE_CAMERA": await Send(socket, "STATUS", new { Status = "CAMERA_CLOSED" }); break;
+                case "TAKE_PICTURE":
+                    await Send(socket, "PHOTO_IMAGE", new { Image = Convert.ToBase64String(Png(64, 48, (x, y) => (x / 8 + y / 8) % 2 == 0)) });
+                    break;
+            }
+        }
+
+        private static async Task Send(WebSocket socket, string type, object data)
+        {
+            var bytes = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(new { Type = type, Data = data }));
+            await socket.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, CancellationToken.None);
+        }
+
+        /// <summary>A black-on-white RGB PNG of width x height; ink(x, y) tells the black pixels.</summary>
+        public static byte[] Png(int width, int height, Func<int, int, bool> ink)
+        {
+            var raw = new MemoryStream();
+            for (int y = 0; y < height; y++)
+            {
+                raw.WriteByte(0);
+                for (int x = 0; x < width; x++)
+                {
+                    byte value = ink(x, y) ? (byte)0 : (byte)255;
+                    raw.WriteByte(value);
+                    raw.WriteByte(value);
+                    raw.WriteByte(value);
+                }
+            }
+            var png = new MemoryStream();
+            png.Write(new byte[] { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A });
+            var header = new byte[13];
+            BigEndian(header, 0, (uint)width);
+            BigEndian(header, 4, (uint)height);
+            header[8] = 8;
+            header[9] = 2;
+            Chunk(png, "IHDR", header);
+            Chunk(png, "IDAT", ZLibCompress(raw.ToArray()));
+            Chunk(png, "IEND", new byte[0]);
+            return png.ToArray();
+        }
+
+        private static byte[] ZLibCompress(byte[] data)
+        {
+            var output = new MemoryStream();
+            using (var zlib = new ZLibStream(output, CompressionLevel.Optimal, true))
+                zlib.Write(data, 0, data.Length);
+            return output.ToArray();
+        }
+
+        private static void Chunk(Stream png, string type, byte[] data)
+        {
+            var length = new byte[4];
+            BigEndian(length, 0, (uint)data.Length);
+            png.Write(length);
+            var body = new byte[4 + data.Length];
+            Encoding.ASCII.GetBytes(type).CopyTo(body, 0);
+            data.CopyTo(body, 4);
+            png.Write(body);
+            var crc = new byte[4];
+            BigEndian(crc, 0, Crc32(body));
+            png.Write(crc);
+        }
+
+        private static uint Crc32(byte[] data)
+        {
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in data)
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++)
+                    crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320 : crc >> 1;
+            }
+            return ~crc;
+        }
+
+        private static void BigEndian(byte[] buffer, int offset, uint value)
+        {
+            buffer[offset] = (byte)(value >> 24);
+            buffer[offset + 1] = (byte)(value >> 16);
+            buffer[offset + 2] = (byte)(value >> 8);
+            buffer[offset + 3] = (byte)value;
+        }
+
+        /// <summary>dotnet run -- [port ...]: one tablet on each port (8777 and the camera's 8080 by default).</summary>
+        public static void Main(string[] args)
+        {
+            foreach (var port in args.Length > 0 ? args : new[] { "8777", "8080" })
+            {
+                new TabletAppStub(int.Parse(port));
+                Console.WriteLine($"Tablet stand-in on ws://127.0.0.1:{port}/");
+            }
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}

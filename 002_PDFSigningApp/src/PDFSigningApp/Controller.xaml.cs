@@ -493,9 +493,8 @@ namespace PDFSigningApp
                     waitCommand = waitCommand.WithTimeout(100000);
                     Adb.ExecuteAdbCommandReturnExitCode(waitCommand);
                     log.Debug("Detected connected device: " + device);
-                    // After the reboot the first connected device is used, which may differ from
-                    // the serial that was asked for.
-                    connectedDevice = AndroidController.Instance.GetConnectedDevice(log.Debug);
+                    // After the reboot the same device must be back online.
+                    connectedDevice = AndroidController.Instance.GetConnectedDevices(log.Debug).FirstOrDefault(d => d.SerialNumber == deviceInfo.SerialNumber && d.State == RegawMOD.Android.DeviceState.ONLINE);
                     if (connectedDevice == null)
                     {
                         log.Error("Something went wrong, device is empty");
@@ -507,9 +506,7 @@ namespace PDFSigningApp
                     log.Debug("Detected that the application is in running state.");
                 }
 
-                // Called with nulls, so the default port pair is forwarded to the first device
-                // listed, not to the device being reset.
-                DoPortForwarding(null, null);
+                DoPortForwarding(connectedDevice.SerialNumber, null);
 
                 try
                 {
@@ -531,7 +528,7 @@ namespace PDFSigningApp
                 var startCommand = Adb.FormAdbShellCommand(connectedDevice, false, "am", "start", "-n", "com.syraro.www.syraropos/.ClientDocWindow");
                 Adb.ExecuteAdbCommandNoReturn(startCommand);
 
-                DoTabletScreenAction(true);
+                DoTabletScreenAction(true, connectedDevice);
 
                 log.Debug("Synchronizing tablet time.");
                 try
@@ -557,12 +554,17 @@ namespace PDFSigningApp
             }
         }
 
-        public bool DoTabletScreenAction(bool turnOn)
+        public bool DoTabletScreenAction(bool turnOn) => DoTabletScreenAction(turnOn, null);
+
+        /// <summary>
+        /// Switches the screen of the given device, or of the first connected one.
+        /// </summary>
+        private bool DoTabletScreenAction(bool turnOn, Device device)
         {
             try
             {
                 log.Debug(string.Format("turnOn: {0}", turnOn));
-                Device connectedDevice = AndroidController.Instance.GetConnectedDevice(msg => log.Debug(msg));
+                Device connectedDevice = device ?? AndroidController.Instance.GetConnectedDevice(msg => log.Debug(msg));
                 if (connectedDevice == null)
                     return false;
 

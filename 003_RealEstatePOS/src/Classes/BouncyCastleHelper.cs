@@ -35,12 +35,12 @@ namespace RealEstatePOS.Classes
                 GeneralNames generalNames = GeneralNames.GetInstance(asn1Obj);
                 var generalName = generalNames.GetNames().FirstOrDefault(gn => gn.TagNo == GeneralName.DirectoryName);
                 var subjectAltNameAttributes = generalName.Name as X509Name;
-                var firstNameOid = subjectAltNameAttributes.GetValues(X509Name.GivenName).OfType<string>().FirstOrDefault();
-                var lastNameOid = subjectAltNameAttributes.GetValues(X509Name.Surname).OfType<string>().FirstOrDefault();
+                var firstNameOid = subjectAltNameAttributes.GetValueList(X509Name.GivenName).OfType<string>().FirstOrDefault();
+                var lastNameOid = subjectAltNameAttributes.GetValueList(X509Name.Surname).OfType<string>().FirstOrDefault();
                 // The licence number is taken as the last space-separated word of the first OU.
                 // For example, "Lawyer 12345" gives "12345". If there is no OU, this throws and
                 // the method returns null.
-                var licenseNumber = cert.SubjectDN.GetValues(X509Name.OU).OfType<string>().FirstOrDefault().Split(' ').Last();
+                var licenseNumber = cert.SubjectDN.GetValueList(X509Name.OU).OfType<string>().FirstOrDefault().Split(' ').Last();
 
                 lawyerInfo.FirstName = firstNameOid;
                 lawyerInfo.LastName = lastNameOid;

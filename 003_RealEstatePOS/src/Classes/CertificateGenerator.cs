@@ -13,7 +13,7 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
-using static RealEstatePOS.Classes.Constants;
+using RealEstatePOS.Classes.Constants;
 using System.Configuration;
 
 
@@ -27,7 +27,7 @@ namespace RealEstatePOS.Classes
         /// Builds a self-signed RSA certificate for the signer and returns it as PKCS#12 bytes with
         /// the key under the alias "private". Returns null and logs when anything fails.
         /// </summary>
-        public static byte[] GenerateCertificateWithKey(SignerInfo signerInfo)
+        public static byte[] GenerateCertificateWithKey(Models.SignerInfo signerInfo)
         {
             try
             {
@@ -79,9 +79,9 @@ namespace RealEstatePOS.Classes
                 Org.BouncyCastle.X509.X509Certificate bouncyCastleCert = certificateGenerator.Generate(signatureFactory);
                 var bouncyCastleCertEntry = new X509CertificateEntry(bouncyCastleCert);
                 var pkcsStore = new Pkcs12StoreBuilder().Build();
-                Dictionary<string, Asn1Encodable> attr = new Dictionary<string, Asn1Encodable>()
+                Dictionary<DerObjectIdentifier, Asn1Encodable> attr = new Dictionary<DerObjectIdentifier, Asn1Encodable>()
                 {
-                    {"1.3.6.1.4.1.311.17.1", new DerBmpString("Microsoft Enhanced RSA and AES Cryptographic Provider")}
+                    {new DerObjectIdentifier("1.3.6.1.4.1.311.17.1"), new DerBmpString("Microsoft Enhanced RSA and AES Cryptographic Provider")}
                 };
                 var asymmetricKeyEntry = new AsymmetricKeyEntry(keyPair.Private, attr);
                 pkcsStore.SetKeyEntry("private", asymmetricKeyEntry, new[] { bouncyCastleCertEntry });

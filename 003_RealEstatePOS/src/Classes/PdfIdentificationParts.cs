@@ -360,7 +360,7 @@ namespace RealEstatePOS.Classes
                 // used by UpdateParts.
                 if (string.IsNullOrEmpty(idNumber)) break;
                 var sigDict = reader.AcroFields.GetSignatureDictionary($"lawyer_val_{i}");
-                if (sigDict == null || sigDict.Get(PdfName.CONTENTS) == null)
+                if (sigDict == null || sigDict.Get(PdfName.Contents) == null)
                     names.Add($"lawyer_val_{i}");
             }
 

@@ -17,12 +17,12 @@ namespace RealEstatePOS.Classes
         /// <summary>
         /// Signs the PDF through a deferred (external) signature: prepares the signature field,
         /// hashes the byte ranges with SHA-256, gets a CMS signature from TorreliaCmsSigner and embeds
-        /// it. Returns null when signing fails. fieldNames must have at least one entry, because
-        /// fieldNames[0] is read first.
+        /// it. Returns null when signing fails. The first of fieldNames is the field signed; one
+        /// signature covers all of them. Without field names the signature is invisible.
         /// </summary>
         public static byte[] SignPDF(byte[] pdf, string[] fieldNames, byte[] img, X509Certificate2 signingCertificate, bool includeDescription = false)
         {
-            string fieldName = fieldNames[0];
+            string fieldName = fieldNames.Length > 0 ? fieldNames[0] : null;
             log.Debug($"Signing certificate: {signingCertificate.Subject}");
             using (MemoryStream os = new MemoryStream())
             {
@@ -47,9 +47,9 @@ namespace RealEstatePOS.Classes
                 if (includeDescription)
                 {
                     appearance.Layer2Text = signerName + "\r\n" + string.Format("{0:yyyy.MM.dd HH:mm:ss zzz}", DateTime.Now);
-                    appearance.Layer2Font = new iTextSharp.text.Font(iTextSharp.text.Font.TIMES_ROMAN, 6, iTextSharp.text.Font.NORMAL, iTextSharp.text.Color.BLACK);
+                    appearance.Layer2Font = new iTextSharp.text.Font(iTextSharp.text.Font.TIMES_ROMAN, 6, iTextSharp.text.Font.NORMAL, new BaseColor(0, 0, 0));
                     appearance.RunDirection = PdfWriter.RUN_DIRECTION_RTL;
-                    appearance.Render = iTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.SignatureRenderDescription;
+                    appearance.Render = iTextSharp.text.pdf.PdfSignatureAppearance.SignatureRender.Description;
                 }
                 // The field is made visible only when there is an image or description to draw.
                 if (img != null | includeDescription)
@@ -71,9 +71,9 @@ namespace RealEstatePOS.Classes
                 appearance.SetCrypto(null
                 , null
                 , null
-                , PdfSignatureAppearance.WINCER_SIGNED);
+                , PdfSignatureAppearance.WincerSigned);
                 log.Debug("Adding signature dictionaory");
-                PdfSignature dic = new PdfSignature(PdfName.ADOBE_PPKLITE, new PdfName("ETSI.CAdES.detached"))
+                PdfSignature dic = new PdfSignature(PdfName.AdobePpklite, new PdfName("ETSI.CAdES.detached"))
                 {
                     Date = new PdfDate(appearance.SignDate),
                     Name = signerName
@@ -89,9 +89,9 @@ namespace RealEstatePOS.Classes
                 // The reserved /Contents size is in bytes; hex encoding doubles it and the 2
                 // covers the angle brackets: 15000 * 2 + 2 = 30002.
                 int estimatedSize = 15000;
-                Hashtable exc = new Hashtable
+                var exc = new System.util.NullValueDictionary<PdfName, int>
                 {
-                    [PdfName.CONTENTS] = estimatedSize * 2 + 2
+                    [PdfName.Contents] = estimatedSize * 2 + 2
                 };
                 //Pre close the document
                 if (fieldNames.Length != 0)
@@ -136,7 +136,7 @@ namespace RealEstatePOS.Classes
                 // The signature is zero-padded to the reserved size so the placeholder length
                 // matches; a pkcs7 longer than 15000 bytes makes Array.Copy throw.
                 Array.Copy(pkcs7, 0, paddedSig, 0, pkcs7.Length);
-                dic2.Put(PdfName.CONTENTS, new PdfString(paddedSig).SetHexWriting(true));
+                dic2.Put(PdfName.Contents, new PdfString(paddedSig).SetHexWriting(true));
                 //Close the stamper, reader, and file streams
                 stamper.Writer.CloseStream = false;
                 appearance.Close(dic2);

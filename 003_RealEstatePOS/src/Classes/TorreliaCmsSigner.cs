@@ -54,7 +54,7 @@ namespace RealEstatePOS.Classes
                 Asn1EncodableVector signedAttributesVector = new Asn1EncodableVector(attrContentType, attrMessageDigest, attrSignedCertificate, attrSignaturePolicyId);
 
                 var signerInfoGen = new SignerInfoGeneratorBuilder().
-                        WithSignedAttributeGenerator(new DefaultSignedAttributeTableGenerator(new AttributeTable(signedAttributesVector))).
+                        WithSignedAttributeGenerator(new DefaultSignedAttributeTableGenerator(new Org.BouncyCastle.Asn1.Cms.AttributeTable(signedAttributesVector))).
                         Build(new TorreliaSignatureFactory(signingCert), bouncyCert);
                 gen.AddSignerInfoGenerator(signerInfoGen);
                 // The chain is built only to collect certificates to embed. Revocation checking is
@@ -72,9 +72,7 @@ namespace RealEstatePOS.Classes
                             .Select(ce => DotNetUtilities.FromX509Certificate(ce.Certificate))
                             .ToList();
 
-                    X509CollectionStoreParameters parms = new X509CollectionStoreParameters(chainCerts);
-                    IX509Store certs = X509StoreFactory.Create("Certificate/Collection", parms);
-                    gen.AddCertificates(certs);
+                    gen.AddCertificates(Org.BouncyCastle.Utilities.Collections.CollectionUtilities.CreateStore(chainCerts));
                     // The content is empty and not encapsulated, which makes the signature
                     // detached.
                     CmsSignedData signedData = gen.Generate(CmsSignedGenerator.Data, new CmsProcessableByteArray(new byte[0]), true);
@@ -111,7 +109,7 @@ namespace RealEstatePOS.Classes
                             new Org.BouncyCastle.Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAASignatureTimeStampToken,
                             new DerSet(Asn1Object.FromByteArray(timestampToken.GetEncoded())));
                         var vector = new Asn1EncodableVector(attrTimestampToken); 
-                        AttributeTable unsignedAttributes = new AttributeTable(vector);
+                        Org.BouncyCastle.Asn1.Cms.AttributeTable unsignedAttributes = new Org.BouncyCastle.Asn1.Cms.AttributeTable(vector);
 
                         // The timestamp goes in the unsigned attributes so the existing signature
                         // stays valid. Only the first signer is replaced, which is enough because

@@ -41,7 +41,7 @@ namespace RealEstatePOS.Classes {
             get { return algID; }
         }
 
-        public IStreamCalculator CreateCalculator()
+        public IStreamCalculator<IBlockResult> CreateCalculator()
         {
             ISigner sig = new TorreliaSigner(_signingCert);
             return new DefaultSignatureCalculator(sig);

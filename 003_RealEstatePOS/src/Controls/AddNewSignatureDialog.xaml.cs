@@ -21,6 +21,9 @@ namespace RealEstatePOS.Controls
             {
                 vm.RefreshView += RefreshView;
                 vm.SelectSigner += SelectSigner;
+                var view = (CollectionViewSource)FindResource("signersView");
+                view.Source = vm.Signers;
+                view.Filter += (s, e) => vm.DoFilterCommand.Execute(e);
             }
         }
         public SignerInfo SelectedSigner

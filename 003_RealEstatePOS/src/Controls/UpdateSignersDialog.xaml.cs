@@ -16,6 +16,7 @@ namespace RealEstatePOS.Controls
         public UpdateSignersDialog()
         {
             InitializeComponent();
+            DataContext = new UpdateParticipantsViewModel();
         }
 
         /// <summary>

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.Messaging;
 using RealEstatePOS.ViewModels.Messages;
 using System.Collections.Concurrent;
 using System.Reactive.Subjects;
-using static RealEstatePOS.Classes.Constants;
+using RealEstatePOS.Classes.Constants;
 
 namespace RealEstatePOS.IOC
 {
@@ -11,8 +11,8 @@ namespace RealEstatePOS.IOC
     /// </summary>
     public class AppStateService : IAppStateService
     {
-        public ISubject<Models.ParticipantsInfo> SignerInfosSub { get; set; }
-        private Models.ParticipantsInfo _CurrentParticipants;
+        public ISubject<Models.ParticipantsInfo> SignerInfosSub { get; set; } = new Subject<Models.ParticipantsInfo>();
+        private Models.ParticipantsInfo _CurrentParticipants = new Models.ParticipantsInfo { Participants = new Models.SignerInfo[0] };
         public Models.ParticipantsInfo CurrentParticipants
         {
             get
@@ -35,6 +35,6 @@ namespace RealEstatePOS.IOC
         /// <summary>
         /// Has no setter outside this class and is not assigned here, so it stays null.
         /// </summary>
-        public ConcurrentDictionary<string, string> ModifiedFiles { get; private set; }
+        public ConcurrentDictionary<string, string> ModifiedFiles { get; private set; } = new ConcurrentDictionary<string, string>();
     }
 }

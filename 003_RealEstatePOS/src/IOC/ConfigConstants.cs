@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using PDFSigningApp.Helpers;
 using RealEstatePOS.Classes;
 
 namespace RealEstatePOS.IOC

@@ -1,4 +1,3 @@
-using PDFSigningApp.Handlers;
 using System;
 using TinyIoC;
 

@@ -14,6 +14,7 @@ namespace RealEstatePOS.IOC
         public DbService()
         {
             var folder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(folder, "RealEstatePOS"));
             DbPath = System.IO.Path.Combine(folder, "RealEstatePOS", "data.db");
         }
         public LawyerInfo[] GetLawyers()

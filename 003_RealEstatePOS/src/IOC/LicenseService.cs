@@ -10,15 +10,8 @@ using Torrelia.License.Models.License;
 using Torrelia.License.SDK.Models.License;
 using log4net;
 using PDFSigningApp.Classes;
-using PDFSigningApp.Configuration;
-using PDFSigningApp.Helpers;
-using PDFSigningApp.Model;
 using PDFSigningApp.Primitives;
 using PDFSigningApp.Properties;
-using PDFSigningApp.Services;
-using PDFSigningApp.Services.PadSigner;
-using PDFSigningApp.ViewModels;
-using PDFSigningApp.ViewModels.TextFields;
 using System;
 using System.Net.NetworkInformation;
 using System.Reactive;
@@ -39,6 +32,23 @@ namespace RealEstatePOS.IOC
         public bool IsLicenseActive { get; set; }
         public UserInfo UserInfo { get; set; }
         public DateTime ExpirationDate { get; set; }
+
+        /// <summary>
+        /// The licence library over the settings license.productId, license.server (the licence
+        /// server; empty for the library's own) and license.storage (by default
+        /// %APPDATA%\RealEstatePOS); the stored licence is checked in the background.
+        /// </summary>
+        public LicenseService()
+        {
+            logger = LogManager.GetLogger(nameof(LicenseService));
+            var settings = System.Configuration.ConfigurationManager.AppSettings;
+            string storage = settings["license.storage"];
+            if (string.IsNullOrEmpty(storage))
+                storage = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RealEstatePOS");
+            System.IO.Directory.CreateDirectory(storage);
+            _manager = new Manager(settings["license.productId"] ?? "RealEstatePOS", msg => logger.Debug(msg), msg => logger.Error(msg), settings["license.server"], storage);
+            CheckLicenseInfoTask = Task.Run(LoadLicenseInfo);
+        }
 
         /// <summary>
         /// Waits up to 20 seconds for the background check and returns false on timeout without
@@ -63,7 +73,7 @@ namespace RealEstatePOS.IOC
         public LicenseStatus ActivateLicense(string license)
         {
             var status = _manager.Activate(license, false);
-            if (status == LicenseStatus.Active)
+            if (status == LicenseStatus.Activated)
             {
                 var expiration = _manager.ValidateExpirationTime();
                 ExpirationDate = expiration.ExpirationDate;

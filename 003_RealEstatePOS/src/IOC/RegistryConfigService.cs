@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using PDFSigningApp.Helpers;
 using System;
 using System.Reactive.Subjects;
 

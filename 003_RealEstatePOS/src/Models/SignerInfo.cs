@@ -3,7 +3,7 @@ using PDFSigningApp.Classes;
 using RealEstatePOS.Classes;
 using System.Globalization;
 using System.Windows.Media.Imaging;
-using static RealEstatePOS.Classes.Constants;
+using RealEstatePOS.Classes.Constants;
 
 namespace RealEstatePOS.Models
 {

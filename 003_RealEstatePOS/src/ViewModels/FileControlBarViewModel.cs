@@ -11,7 +11,6 @@ using log4net;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using iTextSharp.text.pdf;
-using iTextSharp.text.pdf.PRAcroForm;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Messaging.Messages;
@@ -29,11 +28,9 @@ using RealEstatePOS.ViewModels.Messages.Signatures;
 using RealEstatePOS.Classes.Constants;
 using System.Runtime.CompilerServices;
 using System.IO.Compression;
-using RealEstatePOS.Models.AndroidSign;
-using RealEstatePOS.Models.Pades;
-using RealEstatePOS.Data;
 using System.Reactive.Linq;
 using Path = System.IO.Path;
+using Constants = RealEstatePOS.Classes.Constants;
 
 namespace RealEstatePOS.ViewModels
 {
@@ -376,7 +373,7 @@ namespace RealEstatePOS.ViewModels
                 {
                     try
                     {
-                        var fields = reader.AcroForm == null ? new List<FieldInformation>() : reader.AcroForm.Fields.Cast<FieldInformation>().ToList();
+                        var fields = reader.AcroForm == null ? new List<PrAcroForm.FieldInformation>() : reader.AcroForm.Fields.Cast<PrAcroForm.FieldInformation>().ToList();
 
                         // The presence of txt_val_day_0 marks a document that already has
                         // identification parts. Without it the user is asked for a participant

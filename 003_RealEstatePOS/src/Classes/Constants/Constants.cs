@@ -21,6 +21,7 @@ namespace RealEstatePOS.Classes.Constants
     public enum WorkingMode
     {
         MultiTablet,
-        MultiDocument
+        MultiDocument,
+        SingleTablet
     }
 }

@@ -1,11 +1,7 @@
 using PDFSigningApp.Interfaces;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using PDFSigningApp.Classes;
-using PDFSigningApp.Model;
 using PDFSigningApp.Primitives;
-using PDFSigningApp.ViewModels;
-using PDFSigningApp.ViewModels.TextFields;
-using RealEstatePOS.Components.Controls;
 using System;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Media.Imaging;

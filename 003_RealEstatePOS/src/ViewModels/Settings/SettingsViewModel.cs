@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using MahApps.Metro.Controls;
 using RealEstatePOS.Controls;
 using RealEstatePOS.IOC;
+using System;
 using System.Diagnostics;
 using System.Windows;
 
@@ -68,7 +69,7 @@ namespace RealEstatePOS.ViewModels.Settings
             // The handler is attached before Shutdown so that the new process starts only once
             // this one exits.
             Application.Current.Exit += (s, e) => {
-                Process.Start(Application.ResourceAssembly.Location);
+                Process.Start(Environment.ProcessPath);
             };
             Application.Current.Shutdown();
         }

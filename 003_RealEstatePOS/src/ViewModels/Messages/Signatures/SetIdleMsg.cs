@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging.Messages;
-using PDFSigningApp.Helpers;
 using RealEstatePOS.IOC;
 using RealEstatePOS.ViewModels.Messages.UI;
 using RealEstatePOS.ViewModels.ParticipantsDialogs;

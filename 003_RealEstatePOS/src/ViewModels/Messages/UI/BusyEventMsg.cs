@@ -1,4 +1,3 @@
-using PDFSigningApp.Helpers;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using RealEstatePOS.IOC;

@@ -216,9 +216,9 @@ namespace RealEstatePOS.Classes
             MemoryStream ms = new MemoryStream();
             PdfStamper stamper = new PdfStamper(reader, ms);
             Rectangle pageSize = new Rectangle(PageSize.A4.Width, PageSize.A4.Height);
-            // The font file path is fixed and the font is embedded with IDENTITY_H, which the
-            // Hebrew labels need to render.
-            BaseFont bf = BaseFont.CreateFont(@"C:\Windows\Fonts\arial.ttf", BaseFont.IDENTITY_H, BaseFont.EMBEDDED);
+            // The font file is the setting identification.font (Arial by default); it is embedded
+            // with IDENTITY_H, which the Hebrew labels need to render.
+            BaseFont bf = BaseFont.CreateFont(System.Configuration.ConfigurationManager.AppSettings["identification.font"] ?? @"C:\Windows\Fonts\arial.ttf", BaseFont.IDENTITY_H, BaseFont.EMBEDDED);
 
             Font font = new Font(bf, 12f);
             float vOffset = 20;

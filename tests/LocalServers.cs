@@ -15,6 +15,9 @@ namespace RealEstatePOS.Tests
 
         static LocalServers()
         {
+            // As the program does at its start: the tests block on calls that the stand-ins in
+            // this process answer on pool threads.
+            System.Threading.ThreadPool.SetMinThreads(64, 64);
             LicenseServerUrl = $"http://127.0.0.1:{FreePort()}";
             LicenseServer.LicenseServerStub.Start(LicenseServerUrl + "/");
             Environment.SetEnvironmentVariable("TORRELIA_TIME_URL", LicenseServerUrl + "/");

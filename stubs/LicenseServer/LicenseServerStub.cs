@@ -20,14 +20,14 @@ namespace LicenseServer
             var listener = new HttpListener();
             listener.Prefixes.Add(prefix);
             listener.Start();
-            Task.Run(() =>
+            Task.Run(async () =>
             {
                 while (listener.IsListening)
                 {
                     HttpListenerContext context;
-                    try { context = listener.GetContext(); }
+                    try { context = await listener.GetContextAsync(); }
                     catch (Exception) { return; }
-                    answer(context);
+                    _ = Task.Run(() => answer(context));
                 }
             });
             return listener;

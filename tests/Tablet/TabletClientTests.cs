@@ -21,8 +21,8 @@ namespace RealEstatePOS.Tests.Tablet
         private readonly TabletAppStub _tablet;
         private readonly TabletClient _client;
         private readonly Task _connection;
-        private readonly TaskCompletionSource<bool> _opened = new TaskCompletionSource<bool>();
-        private readonly TaskCompletionSource<bool> _authenticated = new TaskCompletionSource<bool>();
+        private readonly TaskCompletionSource<bool> _opened = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        private readonly TaskCompletionSource<bool> _authenticated = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
         public TabletClientTests()
         {
@@ -69,8 +69,8 @@ namespace RealEstatePOS.Tests.Tablet
         public async Task C7_status_and_signature_window_answers_come_back_as_events()
         {
             await Within(_opened);
-            var shown = new TaskCompletionSource<WSResponseStatus>();
-            var width = new TaskCompletionSource<double>();
+            var shown = new TaskCompletionSource<WSResponseStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var width = new TaskCompletionSource<double>(TaskCreationOptions.RunContinuationsAsynchronously);
             _client.OnStatus += status => { if (status == WSResponseStatus.CLIENT_DOC_SHOWN) shown.TrySetResult(status); };
             _client.IClientSig_OnGetWidth += value => width.TrySetResult(value);
 
@@ -85,7 +85,7 @@ namespace RealEstatePOS.Tests.Tablet
         public async Task C7_text_typed_on_the_tablet_comes_back_as_the_text_event()
         {
             await Within(_opened);
-            var typed = new TaskCompletionSource<string>();
+            var typed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             _client.IClientText_OKButtonClicked += text => typed.TrySetResult(text);
 
             _client.Show("Dana");
@@ -97,7 +97,7 @@ namespace RealEstatePOS.Tests.Tablet
         public async Task C8_a_picture_comes_back_through_the_camera()
         {
             await Within(_opened);
-            var picture = new TaskCompletionSource<byte[]>();
+            var picture = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
             _client.IClientCamera_OnPictureTaken += bytes => picture.TrySetResult(bytes);
 
             _client.OpenCamera();
@@ -111,7 +111,7 @@ namespace RealEstatePOS.Tests.Tablet
         public async Task C7_closing_the_connection_raises_closed_and_calls_are_then_dropped()
         {
             await Within(_opened);
-            var closed = new TaskCompletionSource<bool>();
+            var closed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             _client.Closed_ClientConnection += () => closed.TrySetResult(true);
 
             _client.Disconnect();
@@ -125,7 +125,7 @@ namespace RealEstatePOS.Tests.Tablet
         public async Task With_nobody_listening_the_connection_closes_with_a_status_and_does_not_hang()
         {
             var client = new TabletClient("127.0.0.1", LocalServers.FreePort().ToString());
-            var closed = new TaskCompletionSource<WSResponseStatus>();
+            var closed = new TaskCompletionSource<WSResponseStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
             bool opened = false;
             client.Opened_ClientConnection += () => opened = true;
             client.OnStatus += status => closed.TrySetResult(status);

@@ -94,11 +94,11 @@ namespace RealEstatePOS.Classes
                         TimeStampRequest timestampRequest = timestampRequestGen.Generate(TspAlgorithms.Sha256, rr, BigInteger.ValueOf(DateTime.Now.Ticks));
                         byte[] timestampRequestBytes = timestampRequest.GetEncoded();
 
-                        //request digicert timestamp
+                        // The timestamp server is the setting timestamp.url (DigiCert's by default).
                         var timestampContent = new ByteArrayContent(timestampRequestBytes);
                         timestampContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/timestamp-query");
                         timestampContent.Headers.ContentLength = timestampRequestBytes.Length;
-                        var resp = client.PostAsync("http://timestamp.digicert.com", timestampContent).Result;
+                        var resp = client.PostAsync(System.Configuration.ConfigurationManager.AppSettings["timestamp.url"] ?? "http://timestamp.digicert.com", timestampContent).Result;
                         var respBytes = resp.Content.ReadAsByteArrayAsync().Result;
                         TimeStampResponse timestampResponse = new TimeStampResponse(respBytes);
 

@@ -72,9 +72,9 @@ namespace RealEstatePOS.Tests.Pdf
             Assert.False(_service.GetTextFieldValues(_contract, new List<string> { "nobody" }, out _));
 
             var plain = TestPdfs.Lines("No placeholder here");
-            bool called = false;
-            Assert.Same(plain, WFController.SSetPDFSignaturesFromPlaceholders(plain, null, null, null, p => { called = true; return p; }));
-            Assert.False(called);
+            List<FieldPositionBase> handed = null;
+            Assert.Same(plain, WFController.SSetPDFSignaturesFromPlaceholders(plain, null, null, null, p => handed = p));
+            Assert.Empty(handed);
         }
 
         [Fact]

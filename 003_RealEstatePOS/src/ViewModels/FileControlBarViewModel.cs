@@ -245,9 +245,7 @@ namespace RealEstatePOS.ViewModels
 
                 if (res == false)
                 {                   
-                    // If the user declines, IsLoaded is set to true instead of being restored to
-                    // originalState.
-                    IsLoaded = true;
+                    IsLoaded = originalState;
                     return;
                 }
             }
@@ -328,7 +326,7 @@ namespace RealEstatePOS.ViewModels
                         // block has already cleared the busy state.
                         if (!UpdateFieldNamesSucceded)
                         {
-                            IsLoaded = true;
+                            IsLoaded = originalState;
                             return;
                         }
                     }
@@ -341,9 +339,8 @@ namespace RealEstatePOS.ViewModels
                 int totalParticipants = 0;
                 
                 var reader = new PdfReader(document);
-                // The page limit excludes 250 itself, so the most accepted is 249 pages. The
-                // signature limit allows exactly 1000.
-                if (reader.NumberOfPages >= MAX_DOCUMENT_PAGES)
+                // Up to 250 pages and up to 1000 signatures are accepted.
+                if (reader.NumberOfPages > MAX_DOCUMENT_PAGES)
                 {
                     MessageBox.Show($"המסמך: {Path.GetFileNameWithoutExtension(fileName)} לא עומד בדרישות התוכנה של עד {MAX_DOCUMENT_PAGES} עמודים",
                        "",
@@ -388,7 +385,10 @@ namespace RealEstatePOS.ViewModels
                             };
 
                             if (!(msgBoxInput.ShowDialog() == true))
+                            {
+                                IsLoaded = originalState;
                                 return;
+                            }
 
                             totalParticipants = msgBoxInput.Value;
 

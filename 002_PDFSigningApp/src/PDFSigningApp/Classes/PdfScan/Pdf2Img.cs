@@ -528,8 +528,8 @@ namespace PDFSigningApp.Classes.PdfScan
     /// <summary>
     /// Turns the placeholders into required signature fields (of the placeholder's box, or the
     /// size its groups give) named by the keyword's first group; the callback sees the new
-    /// positions, and may rename them, before they are written. Without placeholders the PDF
-    /// comes back as it was.
+    /// positions (none too), and may rename or drop them, before they are written. Without
+    /// positions the PDF comes back as it was.
     /// </summary>
     public byte[] SetPDFFieldsFromPlaceholders(byte[] pdfbytes, string[] customKeywords = null, string[] customPrefixes = null, string[] customSuffixes = null, Func<List<FieldPositionBase>, List<FieldPositionBase>> newPositionsCallback = null)
     {
@@ -560,10 +560,10 @@ namespace PDFSigningApp.Classes.PdfScan
           IsNew = true
         }));
       }
-      if (positions.Count == 0)
-        return pdfbytes;
       if (newPositionsCallback != null)
         positions = newPositionsCallback(positions);
+      if (positions.Count == 0)
+        return pdfbytes;
       return AddFields(pdfbytes, positions, (int)DebenuOriginTypes.ORIGIN_TOP_LEFT, FormFieldType.FORM_FIELD_TYPE_SIGNATURE);
     }
 

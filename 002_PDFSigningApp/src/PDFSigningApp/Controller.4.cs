@@ -114,10 +114,14 @@ namespace PDFSigningApp
         s_loadLock.Release();
     }
 
-    /// <summary>Adds a rendered page under the ones already shown, here and on the client.</summary>
+    /// <summary>
+    /// Adds a rendered page under the ones already shown, here and on the client. From the scan's
+    /// thread it is queued to the UI thread, ahead of the load's continuation, without waiting:
+    /// the scan holds the PDF library meanwhile.
+    /// </summary>
     private void Pdf2Img_ImageScanned(BitmapImage image, int page, int pages)
     {
-      Dispatcher.Invoke(() =>
+      Action add = () =>
       {
         double top = m_page2pic.Values.Select(p => Canvas.GetTop(p) + p.Height + PAGE_GAP).DefaultIfEmpty(PAGE_GAP).Max();
         var picture = new Image { Source = image, Width = image.PixelWidth, Height = image.PixelHeight, Stretch = Stretch.Fill };
@@ -127,7 +131,11 @@ namespace PDFSigningApp
         m_page2pic[page] = picture;
         m_maxWidth = Math.Max(m_maxWidth, picture.Width);
         m_clientDocWindow?.AddPagePicture(image, PAGE_GAP, top, false);
-      });
+      };
+      if (Dispatcher.CheckAccess())
+        add();
+      else
+        Dispatcher.BeginInvoke(add);
     }
 
     private void Pdf2Img_ScanProgress(int page, int pages)

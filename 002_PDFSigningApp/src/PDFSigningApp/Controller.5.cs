@@ -51,6 +51,7 @@ namespace PDFSigningApp
       m_isAltMode = false;
       m_clientConnection?.Disconnect();
       m_clientCamera?.CloseCamera();
+      (m_clientCamera as IClientConnection)?.Disconnect();
       if (clientMode == ClientModeEnum.Local)
       {
         UseLocalClients();

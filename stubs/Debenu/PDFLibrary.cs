@@ -551,9 +551,21 @@ namespace DebenuPDFLibraryDLL1115
       return (flags & (1 << 15)) != 0 ? 4 : 3;
     }
 
-    /// <summary>The fields in document order, then the widget kids (temporary indexes).</summary>
+    private PdfReader fieldsOf;
+    private List<Field> fields;
+    private int fieldCount;
+
+    /// <summary>
+    /// The fields in document order, then the widget kids (temporary indexes); read once for
+    /// each state of the selected document.
+    /// </summary>
     private List<Field> Fields(out int count)
     {
+      if (ReferenceEquals(fieldsOf, Reader))
+      {
+        count = fieldCount;
+        return fields;
+      }
       var list = new List<Field>();
       var widgets = new List<Field>();
       var form = Reader.Catalog.GetAsDict(PdfName.Acroform);
@@ -586,11 +598,12 @@ namespace DebenuPDFLibraryDLL1115
       }
       for (int i = 0; top != null && i < top.Size; i++)
         walk(top.GetAsDict(i), null, null, 0);
-      count = list.Count;
+      count = fieldCount = list.Count;
       foreach (var field in list)
         field.Kids = field.Kids.Select(k => k < 0 ? list.Count - k : k).ToList();
       list.AddRange(widgets);
-      return list;
+      fieldsOf = Reader;
+      return fields = list;
     }
 
     private Field FieldAt(int index) => Fields(out _)[index - 1];
@@ -716,8 +729,8 @@ namespace DebenuPDFLibraryDLL1115
         page.Put(PdfName.Annots, annotations = new PdfArray());
       annotations.Add(reference);
       Form().GetAsArray(PdfName.Fields).Add(reference);
-      var fields = Fields(out int count);
-      return fields.FindIndex(f => ReferenceEquals(f.Dict, field)) + 1;
+      fieldsOf = null;
+      return Fields(out _).FindIndex(f => ReferenceEquals(f.Dict, field)) + 1;
     }
 
     private PdfDictionary Form()

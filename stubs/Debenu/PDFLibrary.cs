@@ -524,17 +524,14 @@ namespace DebenuPDFLibraryDLL1115
       int merged = 0;
       using (var output = new FileStream(outputFileName, FileMode.Create))
       {
-        var document = new iTextSharp.text.Document();
-        var copy = new PdfCopy(document, output);
-        document.Open();
+        // PdfCopyFields keeps each file's form fields.
+        var copy = new PdfCopyFields(output);
         foreach (var file in fileLists[listName])
         {
-          var reader = new PdfReader(File.ReadAllBytes(file));
-          for (int page = 1; page <= reader.NumberOfPages; page++)
-            copy.AddPage(copy.GetImportedPage(reader, page));
+          copy.AddDocument(new PdfReader(File.ReadAllBytes(file)));
           merged++;
         }
-        document.Close();
+        copy.Close();
       }
       return merged;
     }

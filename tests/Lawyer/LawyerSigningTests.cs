@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -11,6 +12,8 @@ using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tsp;
+using PDFSigningApp;
+using PDFSigningApp.Classes;
 using PDFSigningApp.Classes.PdfScan;
 using RealEstatePOS.Classes;
 using RealEstatePOS.Classes.Constants;
@@ -110,26 +113,34 @@ namespace RealEstatePOS.Tests.Lawyer
         }
 
         [Fact]
-        public void The_sections_of_a_sale_agreement_get_the_lawyer_and_the_signer()
+        public void One_press_fills_the_sections_and_signs_the_lawyer_and_every_signature_survives_two_saves()
         {
             ProgramSettings.Set("identification.font", TestPdfs.HebrewFont);
             ProgramSettings.Set("timestamp.url", $"http://127.0.0.1:{LocalServers.FreePort()}/");
             TestPdfs.Services();
             var buyer = new Models.SignerInfo { FullName = "Noa Cohen", IdNumber = "123456782", SignerType = SignerType.BUYER };
             DIContainer.Instance.Value.Resolve<IAppStateService>().CurrentParticipants = new ParticipantsInfo { Participants = new[] { buyer } };
-            var withField = new Pdf2Img().SetSignatureFieldAtPosition(TestPdfs.Contract(), 1, 100, 100, 150, 50, "b_Noa Cohen_123456782_abcde", true);
+            var (service, buyerCertificate, lawyerCertificate) = (new Pdf2Img(), LawyerCertificate(), LawyerCertificate());
+            var withField = service.SetSignatureFieldAtPosition(TestPdfs.Contract(), 1, 100, 100, 150, 50, "b_Noa Cohen_123456782_abcde", true);
             var agreement = PdfIdentificationParts.AddParts(new PdfReader(withField), 2);
-            var signed = PdfSigner.SignPDF(agreement, new[] { "b_Noa Cohen_123456782_abcde" }, TestPdfs.Png(40, 20), LawyerCertificate());
+            var signed = service.SignPDF(agreement, TestPdfs.Png(40, 20), ImageFormat.IFF_PNG, 0, 0, 0, 0, 1, new[] { "b_Noa Cohen_123456782_abcde" }, false, buyerCertificate, DigestAlgorithm.SHA256, null);
             var lawyer = new LawyerInfo { FirstName = "Dana", LastName = "Levi", LicenseNumber = "12345", Address = "Haifa" };
 
-            var updated = PdfIdentificationParts.UpdateParts(signed, lawyer, "הסכם מכר", 2);
+            var document = PdfIdentificationParts.SignLawyer(signed, lawyer, "הסכם מכר", 2, TestPdfs.Png(40, 20), lawyerCertificate);
+            var texts = new List<TextFieldPosition> { new TextFieldPosition { Name = "txt_val_name_0", Text = "Noa Cohen" } };
+            for (int save = 0; save < 2; save++)
+            {
+                service.SetNamedComments(document, new List<CommentPosition>(), out document);
+                service.SetFieldValues(document, 0, texts, new List<CheckBoxGroup>(), out document);
+            }
 
-            var form = new PdfReader(updated).AcroFields;
+            var form = new PdfReader(document).AcroFields;
             Assert.Equal(("Dana Levi", "12345", "Haifa"), (form.GetField("txt_val_lawyername_0"), form.GetField("txt_val_license_0"), form.GetField("txt_val_address_0")));
             Assert.Equal(("Noa Cohen", "123456782"), (form.GetField("txt_val_name_0"), form.GetField("txt_val_idnumber_0")));
             Assert.True(string.IsNullOrEmpty(form.GetField("txt_val_idnumber_1")));
-            int total = 2;
-            Assert.Equal(new[] { "lawyer_val_0" }, PdfIdentificationParts.GetUnsignedFields(updated, "הסכם מכר", ref total));
+            Assert.Equal(new[] { "b_Noa Cohen_123456782_abcde", "lawyer_val_0" }, form.GetSignatureNames().Cast<string>().OrderBy(n => n));
+            Assert.True(Signature(document, "b_Noa Cohen_123456782_abcde").Item1.Verify(DotNetUtilities.FromX509Certificate(buyerCertificate)));
+            Assert.True(Signature(document, "lawyer_val_0").Item1.Verify(DotNetUtilities.FromX509Certificate(lawyerCertificate)));
         }
     }
 }

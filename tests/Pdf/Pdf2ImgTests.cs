@@ -161,6 +161,9 @@ namespace RealEstatePOS.Tests.Pdf
             Assert.Equal(1, reader.NumberOfPages);
             Assert.Equal(new[] { (byte)'I', (byte)'I' }, _service.ConvertPdf2Tiff(_contract).Take(2));
             Assert.Equal(1, new PdfReader(_service.ConvertImage2Pdf(TestPdfs.Png(30, 30))).NumberOfPages);
+            var withPicture = new PdfReader(_service.AddImagesToPDF(_contract, new List<byte[]> { TestPdfs.Png(30, 30) }));
+            Assert.Equal(3, withPicture.NumberOfPages);
+            Assert.Equal(new[] { "agree", "name", "seller" }, withPicture.AcroFields.Fields.Keys.OrderBy(k => k));
         }
 
         [Fact]

@@ -698,6 +698,9 @@ namespace PDFSigningApp
     private byte[] SetPDFFieldsFromPlaceholders(byte[] pdfbytes)
     {
       log.Debug($"file size: {pdfbytes?.Length}");
+      // A document that has signature fields already had its placeholders made into fields.
+      if (pdf2ImgService.GetSignatureFieldNames(pdfbytes, false).Any())
+        return pdfbytes;
       return pdf2ImgService.SetPDFFieldsFromPlaceholders(pdfbytes);
     }
 

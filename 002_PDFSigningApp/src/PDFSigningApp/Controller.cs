@@ -51,8 +51,10 @@ namespace PDFSigningApp
         if (AppSettingsData.AddBitmaps)
         {
           bytes = AddImages(bytes, m_additionalPages);
-          // The file is overwritten here so the read in the loop below picks up the added images.
+          // The file is overwritten here so the read in the loop below picks up the added images;
+          // they are in it now, so the next call does not add them again.
           File.WriteAllBytes(m_workingFiles.First().FilePath, bytes);
+          m_additionalPages.Clear();
         }
       }
 

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using RealEstatePOS.Classes.Constants;
 
 namespace RealEstatePOS.Classes
@@ -324,6 +325,18 @@ namespace RealEstatePOS.Classes
             }
 
             return document;
+        }
+
+        /// <summary>
+        /// The lawyer's press: the sections get the lawyer's and the signers' details, then the
+        /// lawyer's fields of the filled sections are signed with the certificate.
+        /// </summary>
+        public static byte[] SignLawyer(byte[] document, LawyerInfo lawyerInfo, string fileType, int totalParticipants, byte[] stamp, X509Certificate2 lawyerCert)
+        {
+            GetUnsignedFields(document, fileType, ref totalParticipants);
+            document = UpdateParts(document, lawyerInfo, fileType, totalParticipants);
+            var fields = GetUnsignedFields(document, fileType, ref totalParticipants);
+            return fields.Length > 0 ? PdfSigner.SignPDF(document, fields, stamp, lawyerCert) : document;
         }
 
         /// <summary>

@@ -301,12 +301,7 @@ namespace RealEstatePOS.Controls
                 bool success = false;
                 try
                 {
-                    var document = Document(tab);
-                    int totalParticipants = tab.TotalParticipants;
-                    var fields = PdfIdentificationParts.GetUnsignedFields(document, tab.FileType, ref totalParticipants);
-                    document = PdfIdentificationParts.UpdateParts(document, message.LawyerInfo, tab.FileType, totalParticipants);
-                    if (fields.Length > 0)
-                        document = PdfSigner.SignPDF(document, fields, LawyerStamp(), message.LawyerCert);
+                    var document = PdfIdentificationParts.SignLawyer(Document(tab), message.LawyerInfo, tab.FileType, tab.TotalParticipants, LawyerStamp(), message.LawyerCert);
                     tab.Controller.LoadPDF(document);
                     success = true;
                 }

@@ -62,7 +62,8 @@ namespace PDFSigningApp.Classes.PdfScan
       var reader = new PdfReader(pdf);
       using (var ms = new MemoryStream())
       {
-        var stamper = new PdfStamper(reader, ms);
+        // Appended, so the signatures already in the document still verify.
+        var stamper = new PdfStamper(reader, ms, '\0', true);
         action(reader, stamper);
         stamper.Close();
         return ms.ToArray();
@@ -401,9 +402,18 @@ namespace PDFSigningApp.Classes.PdfScan
             signedBytes = AddImage(signedBytes, signature, pageOffset, BitmapPng(background));
           var image = signature.BitmapImageSource.ToBufferPng();
           var certificate = CertificateFor(signature.Name);
-          signedBytes = certificate != null
-            ? SignPDF(signedBytes, image, ImageFormat.IFF_PNG, 0, 0, 0, 0, signature.Page - pageOffset, new[] { signature.Name }, false, certificate, DigestAlgorithm.SHA256, signature.BioData)
-            : AddImage(signedBytes, signature, pageOffset, image);
+          if (certificate == null)
+          {
+            signedBytes = AddImage(signedBytes, signature, pageOffset, image);
+            continue;
+          }
+          // A field added in the viewer is not in the document yet: it is created where it was placed.
+          var reader = new PdfReader(signedBytes);
+          int page = signature.Page - pageOffset;
+          var size = reader.GetPageSizeWithRotation(page);
+          double sx = size.Width / signature.PicWidth, sy = size.Height / signature.PicHeight;
+          signedBytes = SignPDF(signedBytes, image, ImageFormat.IFF_PNG, Math.Min(signature.X1, signature.X2) * sx, Math.Min(signature.Y1, signature.Y2) * sy, signature.Width * sx, signature.Height * sy,
+            page, new[] { signature.Name }, !reader.AcroFields.Fields.ContainsKey(signature.Name), certificate, DigestAlgorithm.SHA256, signature.BioData);
         }
         return true;
       }

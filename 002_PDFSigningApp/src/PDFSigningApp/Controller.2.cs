@@ -12,6 +12,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
@@ -211,6 +212,22 @@ namespace PDFSigningApp
         };
       }
 
+    }
+
+    /// <summary>The widget's move handle: its place on the canvas follows the drag.</summary>
+    private void MoveThumb_DragDelta(object sender, DragDeltaEventArgs e)
+    {
+      var widget = (ContentControl)((Thumb)sender).TemplatedParent;
+      Canvas.SetLeft(widget, Canvas.GetLeft(widget) + e.HorizontalChange);
+      Canvas.SetTop(widget, Canvas.GetTop(widget) + e.VerticalChange);
+    }
+
+    /// <summary>The widget's resize handle: its size follows the drag, down to its minimum.</summary>
+    private void ResizeThumb_DragDelta(object sender, DragDeltaEventArgs e)
+    {
+      var widget = (ContentControl)((Thumb)sender).TemplatedParent;
+      widget.Width = Math.Max(widget.MinWidth, widget.Width + e.HorizontalChange);
+      widget.Height = Math.Max(widget.MinHeight, widget.Height + e.VerticalChange);
     }
 
     public void AddNewSignature(NewSigFieldInfo newSigFieldInfo)

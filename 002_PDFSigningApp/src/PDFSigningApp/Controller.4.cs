@@ -206,8 +206,8 @@ namespace PDFSigningApp
 
     public void UnloadPDF()
     {
-      ClearAll();
       ClearWorkingFiles();
+      ClearAll();
       m_controlStatus = ControlStatus.NO_DOC;
     }
 

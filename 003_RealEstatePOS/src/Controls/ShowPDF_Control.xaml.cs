@@ -88,7 +88,11 @@ namespace RealEstatePOS.Controls
         public void LoadTabs()
         {
             foreach (var tab in _tabs)
+            {
+                // The old tab lets its tablet go, so the new tabs can connect.
+                tab.Controller.Init(ClientModeEnum.Local, false, null, null);
                 tab.Controller.UnloadPDF();
+            }
             _tabs.Clear();
             tabs.Items.Clear();
             _usb = _configService.ReadString(ConfigConstants.ConnectionType) != "WIFI";

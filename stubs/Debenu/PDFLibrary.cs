@@ -178,6 +178,18 @@ namespace DebenuPDFLibraryDLL1115
 
     private PdfRect Box(int page) => Reader.GetPageSize(page);
 
+    /// <summary>The page as shown, turned by its /Rotate: the space a stamper draws in.</summary>
+    private PdfRect Shown => Reader.GetPageSizeWithRotation(selectedPage);
+
+    /// <summary>The document with its pages unturned, so PdfPig reads them in their own space.</summary>
+    private byte[] Unturned()
+    {
+      var reader = new PdfReader(SaveToString());
+      for (int page = 1; page <= reader.NumberOfPages; page++)
+        reader.GetPageN(page).Remove(PdfName.Rotate);
+      return Write(reader);
+    }
+
     public double PageWidth() => Box(selectedPage).Width;
 
     public double PageHeight() => Box(selectedPage).Height;
@@ -261,7 +273,7 @@ namespace DebenuPDFLibraryDLL1115
     /// <summary>The bottom of a box whose top is given in the current origin.</summary>
     private double Bottom(double top, double height)
     {
-      var box = Box(selectedPage);
+      var box = Shown;
       return origin == 1 ? box.Top - top - height : top - height;
     }
 
@@ -315,8 +327,8 @@ namespace DebenuPDFLibraryDLL1115
       {
         var font = new iTextSharp.text.Font(BaseFont.CreateFont(fonts[selectedFont - 1], BaseFont.IDENTITY_H, BaseFont.EMBEDDED), (float)textSize);
         var column = new ColumnText(s.GetOverContent(selectedPage));
-        float y = (float)(origin == 1 ? Box(selectedPage).Top - top : top);
-        column.SetSimpleColumn(new iTextSharp.text.Phrase(text, font), (float)left, Box(selectedPage).Bottom, (float)(left + width), y, (float)textSize * 1.2f, textAlign);
+        float y = (float)(origin == 1 ? Shown.Top - top : top);
+        column.SetSimpleColumn(new iTextSharp.text.Phrase(text, font), (float)left, Shown.Bottom, (float)(left + width), y, (float)textSize * 1.2f, textAlign);
         column.Go();
       });
     }
@@ -358,7 +370,7 @@ namespace DebenuPDFLibraryDLL1115
     {
       var list = new List<ImageItem>();
       var box = Box(selectedPage);
-      using (var document = UglyToad.PdfPig.PdfDocument.Open(SaveToString()))
+      using (var document = UglyToad.PdfPig.PdfDocument.Open(Unturned()))
       {
         foreach (var image in document.GetPage(selectedPage).GetImages())
         {
@@ -416,7 +428,7 @@ namespace DebenuPDFLibraryDLL1115
     {
       var box = Box(selectedPage);
       var csv = new StringBuilder();
-      using (var document = UglyToad.PdfPig.PdfDocument.Open(SaveToString()))
+      using (var document = UglyToad.PdfPig.PdfDocument.Open(Unturned()))
       {
         foreach (var word in document.GetPage(selectedPage).GetWords())
         {

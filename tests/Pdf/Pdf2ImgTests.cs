@@ -153,6 +153,33 @@ namespace RealEstatePOS.Tests.Pdf
             }
         }
 
+        /// <summary>The page rendered at 72 dpi, as shown.</summary>
+        private static SkiaSharp.SKBitmap Render(byte[] pdf, int page) => PDFtoImage.Conversion.ToImage(pdf, page - 1, null, new PDFtoImage.RenderOptions { Dpi = 72 });
+
+        private static int Inked(byte[] pdf, int page) => Render(pdf, page).Pixels.Count(p => p.Red < 200);
+
+        [Fact]
+        public void On_a_turned_page_placeholders_text_images_and_comments_land_where_they_are_shown()
+        {
+            var turned = _service.RotatePDF(TestPdfs.Lines("first", "Buyer ##123456782## signs"), 90);
+
+            var withField = WFController.SSetPDFSignaturesFromPlaceholders(turned, new[] { "##.{0,3}?([0-9]{1,10}).{0,3}##" }, new[] { "##" }, new[] { "##" }, p => p);
+            Assert.Equal(new[] { "123456782" }, WFController.SGetSignatureFieldNames(withField, false));
+            int inked = Inked(turned, 2);
+            Assert.True(Inked(_service.AddText2PDF(turned, "hello", 2, 100, 50, 200, 0, 12), 2) > inked);
+            Assert.True(Inked(_service.AddImage2PDF(turned, TestPdfs.Png(10, 10), 2, 100, 200, 50, 40), 2) > inked);
+
+            string path = Path.GetTempFileName();
+            File.WriteAllBytes(path, turned);
+            var comment = Assert.Single(_service.GetComments(new FileRef2Path("doc", path), Scan("doc", 0)));
+            File.Delete(path);
+            double scale = 96 / 72.0;
+            Assert.Equal((500 * scale, 300 * scale, 540 * scale, 400 * scale), (comment.X1, comment.Y1, comment.X2, comment.Y2));
+            comment.Image = new MemoryStream(TestPdfs.Png(10, 10));
+            Assert.True(_service.SetNamedComments(turned, new List<CommentPosition> { comment }, out byte[] result));
+            Assert.Equal(128, Render(result, 2).GetPixel(520, 350).Red);
+        }
+
         [Fact]
         public void Pages_are_rotated_removed_and_rendered_to_TIFF()
         {

@@ -176,10 +176,10 @@ namespace PDFSigningApp.Classes.PdfScan
             var comment = comment2image.FirstOrDefault(c => c.Image != null && c.Name == annotation.GetAsString(PdfName.Nm).ToUnicodeString());
             if (comment == null)
               continue;
-            var rect = PdfReader.GetNormalizedRectangle(annotation.GetAsArray(PdfName.Rect));
+            var (x1, y1, x2, y2) = Shown(reader, page, annotation);
             comment.Image.Position = 0;
             var image = PdfImage.GetInstance(comment.Image);
-            stamper.GetOverContent(page).AddImage(image, rect.Width, 0, 0, rect.Height, rect.Left, rect.Bottom);
+            stamper.GetOverContent(page).AddImage(image, (float)(x2 - x1), 0, 0, (float)(y2 - y1), (float)x1, (float)(reader.GetPageSizeWithRotation(page).Height - y2));
           }
         });
         return true;
@@ -188,6 +188,24 @@ namespace PDFSigningApp.Classes.PdfScan
       {
         log.Error(ex);
         return false;
+      }
+    }
+
+    /// <summary>
+    /// The annotation's rectangle in points of the page as shown (turned by /Rotate), from its top
+    /// left: the space of the page images and of a stamper's drawing.
+    /// </summary>
+    private static (double, double, double, double) Shown(PdfReader reader, int page, PdfDictionary annotation)
+    {
+      var box = reader.GetPageSize(page);
+      var rect = PdfReader.GetNormalizedRectangle(annotation.GetAsArray(PdfName.Rect));
+      double l = rect.Left - box.Left, r = rect.Right - box.Left, b = rect.Bottom - box.Bottom, t = rect.Top - box.Bottom;
+      switch (reader.GetPageRotation(page))
+      {
+        case 90: return (b, l, t, r);
+        case 180: return (box.Width - r, b, box.Width - l, t);
+        case 270: return (box.Height - t, box.Width - r, box.Height - b, box.Width - l);
+        default: return (l, box.Height - t, r, box.Height - b);
       }
     }
 
@@ -275,19 +293,18 @@ namespace PDFSigningApp.Classes.PdfScan
       return NamedComments(reader).Select(c =>
       {
         var (page, annotation) = c;
-        var size = reader.GetPageSizeWithRotation(page);
-        var rect = PdfReader.GetNormalizedRectangle(annotation.GetAsArray(PdfName.Rect));
+        var (x1, y1, x2, y2) = Shown(reader, page, annotation);
         var (width, height) = pixels[page - 1];
-        double scale = width / size.Width;
+        double scale = width / reader.GetPageSizeWithRotation(page).Width;
         return new CommentPosition
         {
           Page = scanResult.FileRefOffsets[fileTuple.DocId] + page,
           Name = annotation.GetAsString(PdfName.Nm).ToUnicodeString(),
           Text = annotation.GetAsString(PdfName.Contents)?.ToUnicodeString(),
-          X1 = (rect.Left - size.Left) * scale,
-          Y1 = (size.Top - rect.Top) * scale,
-          X2 = (rect.Right - size.Left) * scale,
-          Y2 = (size.Top - rect.Bottom) * scale,
+          X1 = x1 * scale,
+          Y1 = y1 * scale,
+          X2 = x2 * scale,
+          Y2 = y2 * scale,
           PicWidth = width,
           PicHeight = height
         };
@@ -656,7 +673,7 @@ namespace PDFSigningApp.Classes.PdfScan
     {
       return Stamp(pdf, (reader, stamper) =>
       {
-        var size = reader.GetPageSize(page);
+        var size = reader.GetPageSizeWithRotation(page);
         stamper.GetOverContent(page).AddImage(PdfImage.GetInstance(image), (float)width, 0, 0, (float)height, (float)(size.Left + left), (float)(size.Top - top - height));
       });
     }

@@ -2,11 +2,13 @@
 // WebSocket server on 127.0.0.1 that speaks the Controller's JSON messages
 // ({"Type": ..., "Data": {...}}). On connection it sends an auth challenge and, when it is
 // answered back, the AUTHENTICATED status; it reports its status when shown, hidden or asked for
-// kiosk mode, answers size and visibility requests, answers the signature window with a drawn
-// signature (SIG_OK, a PNG), the text window with text (TEXT_OK), and the camera with a picture
-// (PHOTO_IMAGE, a PNG). Every message it receives is kept in Received.
+// kiosk mode, answers size and visibility requests, answers the signature window with a signature
+// drawn at the size of the field shown (SIG_OK, a PNG), the text window with text (TEXT_OK), and
+// the camera with a picture of quality percent of a 640x480 frame (PHOTO_IMAGE, a PNG). Each
+// connection has its own challenge and fields. Every message it receives is kept in Received.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -23,8 +25,15 @@ namespace TabletApp
     {
         public const string TypedText = "typed on the tablet";
         private readonly HttpListener listener = new HttpListener();
-        private string challenge;
         private string text = "";
+
+        /// <summary>One connection: its challenge, its signature fields' sizes and the field shown.</summary>
+        private class Session
+        {
+            public readonly string Challenge = Guid.NewGuid().ToString("N");
+            public readonly Dictionary<string, (int, int)> Fields = new Dictionary<string, (int, int)>();
+            public (int, int) Shown = (200, 80);
+        }
 
         public ConcurrentQueue<JObject> Received { get; } = new ConcurrentQueue<JObject>();
 
@@ -56,8 +65,8 @@ namespace TabletApp
 
         private async Task Serve(WebSocket socket)
         {
-            challenge = Guid.NewGuid().ToString("N");
-            await Send(socket, "AUTH_CHALLENGE", new { Challenge = challenge });
+            var session = new Session();
+            await Send(socket, "AUTH_CHALLENGE", new { Challenge = session.Challenge });
             var buffer = new byte[1 << 20];
             var message = new StringBuilder();
             try
@@ -76,7 +85,7 @@ namespace TabletApp
                     var received = JObject.Parse(message.ToString());
                     message.Clear();
                     Received.Enqueue(received);
-                    await Answer(socket, (string)received["Type"], received["Data"] as JObject ?? new JObject());
+                    await Answer(socket, session, (string)received["Type"], received["Data"] as JObject ?? new JObject());
                 }
             }
             catch (Exception)
@@ -85,12 +94,19 @@ namespace TabletApp
             }
         }
 
-        private async Task Answer(WebSocket socket, string type, JObject data)
+        /// <summary>A signature across the field: a wave around its middle line.</summary>
+        private static string Signature((int, int) size)
+        {
+            var (width, height) = size;
+            return Convert.ToBase64String(Png(width, height, (x, y) => Math.Abs(y - height / 2.0 - height * 0.3 * Math.Sin(x / 20.0)) < 2));
+        }
+
+        private async Task Answer(WebSocket socket, Session session, string type, JObject data)
         {
             switch (type)
             {
                 case "AUTH_CHALLENGE":
-                    if ((string)data["Challenge"] == challenge)
+                    if ((string)data["Challenge"] == session.Challenge)
                         await Send(socket, "STATUS", new { Status = "AUTHENTICATED" });
                     break;
                 case "SHOW": await Send(socket, "STATUS", new { Status = "CLIENT_DOC_SHOWN" }); break;
@@ -99,13 +115,18 @@ namespace TabletApp
                 case "GET_SIG_WIDTH": await Send(socket, "GET_WIDTH", new { Value = 800.0 }); break;
                 case "GET_SIG_HEIGHT": await Send(socket, "GET_HEIGHT", new { Value = 400.0 }); break;
                 case "GET_SIG_IS_VISIBLE": await Send(socket, "GET_IS_VISIBLE", new { Value = true }); break;
+                case "ADD_SIG_PLACEHOLDER":
+                    session.Fields[(string)data["ID"]] = ((int)(double)data["Width"], (int)(double)data["Height"]);
+                    break;
                 case "SHOW_CLIENT_SIG":
-                    // The signer draws: the strokes go live, then OK with the picture.
-                    await Send(socket, "SET_LINE", new { X1 = 10.0, Y1 = 40.0, X2 = 190.0, Y2 = 40.0 });
-                    await Send(socket, "SIG_OK", new { Image = Convert.ToBase64String(Png(200, 80, (x, y) => Math.Abs(y - 40 - 25 * Math.Sin(x / 20.0)) < 2)), BioData = "10,40;190,40" });
+                    // The signer draws in the field: the strokes go live, then OK with the picture.
+                    session.Shown = session.Fields.TryGetValue((string)data["ID"] ?? "", out var field) ? field : (200, 80);
+                    var (width, height) = session.Shown;
+                    await Send(socket, "SET_LINE", new { X1 = 10.0, Y1 = height / 2.0, X2 = width - 10.0, Y2 = height / 2.0 });
+                    await Send(socket, "SIG_OK", new { Image = Signature(session.Shown), BioData = $"10,{height / 2};{width - 10},{height / 2}" });
                     break;
                 case "GET_SIG_CANVAS_IMAGE":
-                    await Send(socket, "GET_SIG_CANVAS_IMAGE", new { Image = Convert.ToBase64String(Png(200, 80, (x, y) => Math.Abs(y - 40 - 25 * Math.Sin(x / 20.0)) < 2)), BioData = "10,40;190,40" });
+                    await Send(socket, "GET_SIG_CANVAS_IMAGE", new { Image = Signature(session.Shown), BioData = "" });
                     break;
                 case "SHOW_CLIENT_TEXT":
                     text = (string)data["Text"] ?? "";
@@ -120,7 +141,8 @@ namespace TabletApp
                 case "OPEN_CAMERA": await Send(socket, "STATUS", new { Status = "CAMERA_OPENED" }); break;
                 case "CLOSE_CAMERA": await Send(socket, "STATUS", new { Status = "CAMERA_CLOSED" }); break;
                 case "TAKE_PICTURE":
-                    await Send(socket, "PHOTO_IMAGE", new { Image = Convert.ToBase64String(Png(64, 48, (x, y) => (x / 8 + y / 8) % 2 == 0)) });
+                    int quality = (int?)data["Quality"] ?? 100;
+                    await Send(socket, "PHOTO_IMAGE", new { Image = Convert.ToBase64String(Png(640 * quality / 100, 480 * quality / 100, (x, y) => (x / 8 + y / 8) % 2 == 0)) });
                     break;
             }
         }

@@ -101,10 +101,10 @@ namespace RealEstatePOS.Tests.Tablet
             _client.IClientCamera_OnPictureTaken += bytes => picture.TrySetResult(bytes);
 
             _client.OpenCamera();
-            _client.TakePicture(90);
+            _client.TakePicture(25);
 
             var bitmap = SkiaSharp.SKBitmap.Decode(await Within(picture));
-            Assert.Equal((64, 48), (bitmap.Width, bitmap.Height));
+            Assert.Equal((160, 120), (bitmap.Width, bitmap.Height));
         }
 
         [Fact]

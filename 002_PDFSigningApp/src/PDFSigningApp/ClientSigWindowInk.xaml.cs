@@ -364,10 +364,8 @@ namespace PDFSigningApp
 
         }
 
-        void IClientSig.ClientSigClosed()
-        {
-
-        }
+        /// <summary>The signature is done or cancelled: the window goes.</summary>
+        void IClientSig.ClientSigClosed() => this.Hide();
 
         void IClientSig.Hide() => this.Hide();
 

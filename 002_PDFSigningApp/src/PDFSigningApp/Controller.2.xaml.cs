@@ -558,13 +558,14 @@ namespace PDFSigningApp
 
                     BitmapSource backgroundImage = CreateSignatureBackgroundWindow(sigName, sigID);
 
+                    // Shown once the dialog is up: ShowDialog disables the windows already open,
+                    // and the local ink window is where the signer signs.
                     if (!m_isAltMode) 
-                        m_clientSigWindow?.Show(sigID);
+                        Dispatcher.BeginInvoke((Action)(() => m_clientSigWindow?.Show(sigID)));
 
                     SignatureWindowOpened?.Invoke();
                     
-                    // Blocks here until the operator closes the dialog; the client window is shown
-                    // first so it mirrors the session.
+                    // Blocks here until the signature is done or cancelled, here or on the client.
                     m_serverSigWindow.ShowDialog();
 
                     log.Debug($"Signature dialog result for {sigID} is {m_serverSigWindow.SigResult}");

@@ -68,6 +68,7 @@ namespace PDFSigningApp
       m_serverSigWindow = new ServerSigWindow(tablet);
 
       tablet.OnStatus += status => Dispatcher.BeginInvoke((Action)(() => OnStatus?.Invoke(status)));
+      camera.OnStatus += status => Dispatcher.BeginInvoke((Action)(() => OnStatus?.Invoke(status)));
       tablet.Opened_ClientConnection += () => Dispatcher.BeginInvoke((Action)(() =>
       {
         OnConnection?.Invoke();

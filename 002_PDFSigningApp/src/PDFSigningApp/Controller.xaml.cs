@@ -327,9 +327,9 @@ namespace PDFSigningApp
                         if (String.IsNullOrEmpty(ip)) ip = "127.0.0.1";
                         var client = SharpAdbClient.Factories.AdbClientFactory.Invoke(new DnsEndPoint(ip, Adb.AdbPort));
                         var ports = client.ListForward(new DeviceData() {Serial = connectedDevice.SerialNumber });
-                        bool exists = ports.Any(f => f.Local == string.Format("tcp:{0}", portPair.Key) && f.Remote == string.Format("tcp:{0}", portPair.Value));
-                        // An identical forward that already exists is left alone and does not
-                        // count as a failure.
+                        bool exists = ports.Any(f => f.SerialNumber == connectedDevice.SerialNumber && f.Local == string.Format("tcp:{0}", portPair.Key) && f.Remote == string.Format("tcp:{0}", portPair.Value));
+                        // An identical forward of this device that already exists is left alone
+                        // and does not count as a failure; adb lists every device's forwards.
                         if (exists)
                             continue;
                         client.CreateForward(new DeviceData() { Serial = connectedDevice.SerialNumber }, string.Format("tcp:{0}", portPair.Key), string.Format("tcp:{0}", portPair.Value),false);

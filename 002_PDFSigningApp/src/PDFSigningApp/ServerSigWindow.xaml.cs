@@ -40,13 +40,19 @@ namespace PDFSigningApp
                 return;
             clientSig.IClientSig_OkButtonClicked += (image, bioData) => Dispatcher.Invoke(() => Done(image == null ? DResult.CANCEL : DResult.OK, image, bioData));
             clientSig.IClientSig_CancelButtonClicked += () => Dispatcher.Invoke(() => Done(DResult.CANCEL, null, null));
-            clientSig.IClientSig_OnCanvasUpdated += (line, rect) => Dispatcher.Invoke(() =>
+            clientSig.IClientSig_OnCanvasUpdated += (line, rect) =>
             {
-                if (line == null)
-                    clientLines.Children.Clear();
-                else
-                    clientLines.Children.Add(new Line { X1 = line.X1, Y1 = line.Y1, X2 = line.X2, Y2 = line.Y2, Stroke = Brushes.Black, StrokeThickness = 3 });
-            });
+                // The client's line belongs to the thread that raised it: its ends are read there,
+                // and the stroke is drawn on this window's thread.
+                var ends = line == null ? null : new[] { line.X1, line.Y1, line.X2, line.Y2 };
+                Dispatcher.Invoke(() =>
+                {
+                    if (ends == null)
+                        clientLines.Children.Clear();
+                    else
+                        clientLines.Children.Add(new Line { X1 = ends[0], Y1 = ends[1], X2 = ends[2], Y2 = ends[3], Stroke = Brushes.Black, StrokeThickness = 3 });
+                });
+            };
         }
 
         /// <summary>Starts empty: no strokes, no result.</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -142,7 +141,6 @@ namespace RealEstatePOS.Controls
             };
             controller.OnConnection += () => Connected(tab, true);
             controller.OnDisconnected += () => Connected(tab, false);
-            controller.OnStatus += status => tab.Status.Fill = (Brush)new StatusToShapeColorConverter().Convert(status, typeof(Brush), null, CultureInfo.CurrentCulture);
             controller.SignatureFieldSigned += (name, image) => Modified(tab);
             controller.OnSignatureFieldCleared += name => Modified(tab);
             controller.OnSignatureFieldDeleted += name => Modified(tab);

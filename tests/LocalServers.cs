@@ -7,11 +7,12 @@ namespace RealEstatePOS.Tests
 {
     /// <summary>
     /// The stand-ins the tests talk to, started once on 127.0.0.1; the time source is pointed at
-    /// the licence server stand-in.
+    /// the licence server stand-in. The tests' folders are removed when the run ends.
     /// </summary>
     public static class LocalServers
     {
         public static readonly string LicenseServerUrl;
+        private static readonly string Folders = Path.Combine(Path.GetTempPath(), "repos-tests-" + Guid.NewGuid().ToString("N"));
 
         static LocalServers()
         {
@@ -21,6 +22,11 @@ namespace RealEstatePOS.Tests
             LicenseServerUrl = $"http://127.0.0.1:{FreePort()}";
             LicenseServer.LicenseServerStub.Start(LicenseServerUrl + "/");
             Environment.SetEnvironmentVariable("TORRELIA_TIME_URL", LicenseServerUrl + "/");
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) =>
+            {
+                if (Directory.Exists(Folders))
+                    Directory.Delete(Folders, true);
+            };
         }
 
         public static int FreePort()
@@ -34,7 +40,7 @@ namespace RealEstatePOS.Tests
 
         public static string TempFolder()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "repos-tests-" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Folders, Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }

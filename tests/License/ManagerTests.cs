@@ -81,6 +81,8 @@ namespace RealEstatePOS.Tests.License
         public async Task L1_a_bad_ID_number_or_email_is_refused()
         {
             Assert.Equal(LicenseStatus.Unverified, (await _manager.Init(new UserInfo { Id = "123456789", Email = "dana@example.com" })).Status);
+            Assert.Equal(LicenseStatus.Unverified, (await _manager.Init(new UserInfo { Id = "12345678a", Email = "dana@example.com" })).Status);
+            Assert.Equal(LicenseStatus.InputError, _manager.ApplyOfflineRequest(new UserInfo { Id = "12345678a", Email = "dana@example.com" }).Status);
             Assert.Equal(LicenseStatus.InputError, _manager.ApplyOfflineRequest(new UserInfo { Id = "123456782", Email = "dana at example" }).Status);
             Assert.Null(_manager.GetUserInfo());
         }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using BitMiracle.LibTiff.Classic;
 using iTextSharp.text.pdf;
 using PDFSigningApp;
 using PDFSigningApp.Classes;
@@ -42,7 +43,7 @@ namespace RealEstatePOS.Tests.Pdf
         [Fact]
         public void C12_placeholders_become_signature_fields_named_by_the_callback_and_text_values_are_set()
         {
-            var pdf = TestPdfs.Lines("Buyer ##123456782## signs", "Seller ## 987654321 ## signs");
+            var pdf = TestPdfs.Lines("Buyer ##123456782## signs", "Seller ## 987654321 ## signs", "חתימת הקונה ##111111118##");
             List<string> found = null;
 
             var result = WFController.SSetPDFSignaturesFromPlaceholders(pdf, new[] { "##.{0,3}?([0-9]{1,10}).{0,3}##" }, new[] { "##" }, new[] { "##" }, positions =>
@@ -52,8 +53,8 @@ namespace RealEstatePOS.Tests.Pdf
                 return positions;
             });
 
-            Assert.Equal(new[] { "123456782", "987654321" }, found);
-            Assert.Equal(new[] { "signer_123456782", "signer_987654321" }, WFController.SGetSignatureFieldNames(result, false));
+            Assert.Equal(new[] { "123456782", "987654321", "111111118" }, found);
+            Assert.Equal(new[] { "signer_123456782", "signer_987654321", "signer_111111118" }, WFController.SGetSignatureFieldNames(result, false));
             var seller = new PdfReader(result).AcroFields.GetFieldPositions("signer_987654321");
             Assert.Equal(2, (int)seller[0]);
             Assert.InRange(seller[2], 765, 775);
@@ -186,7 +187,8 @@ namespace RealEstatePOS.Tests.Pdf
             Assert.Equal(180, new PdfReader(_service.RotatePDF(_contract, 180)).GetPageRotation(2));
             var reader = new PdfReader(_service.RemovePages(_contract, 2, 1));
             Assert.Equal(1, reader.NumberOfPages);
-            Assert.Equal(new[] { (byte)'I', (byte)'I' }, _service.ConvertPdf2Tiff(_contract).Take(2));
+            using (var tiff = Tiff.ClientOpen("tiff", "r", new MemoryStream(_service.ConvertPdf2Tiff(_contract)), new TiffStream()))
+                Assert.Equal(2, tiff.NumberOfDirectories());
             Assert.Equal(1, new PdfReader(_service.ConvertImage2Pdf(TestPdfs.Png(30, 30))).NumberOfPages);
             var withPicture = new PdfReader(_service.AddImagesToPDF(_contract, new List<byte[]> { TestPdfs.Png(30, 30) }));
             Assert.Equal(3, withPicture.NumberOfPages);
@@ -198,6 +200,8 @@ namespace RealEstatePOS.Tests.Pdf
         {
             var images = _service.ExtractSignatureImages(_contract);
             Assert.Equal(("seller", ImageFormat.IFF_PNG), (images.Single().Item3, images.Single().Item2));
+            var picture = SkiaSharp.SKBitmap.Decode(images.Single().Item1);
+            Assert.Equal((20, 10), (picture.Width, picture.Height));
 
             var withImage = _service.AddImage2PDF(_contract, TestPdfs.Png(10, 10), 2, 100, 200, 50, 40);
             using (var document = UglyToad.PdfPig.PdfDocument.Open(withImage))
@@ -206,7 +210,8 @@ namespace RealEstatePOS.Tests.Pdf
                 Assert.Equal((100, 842 - 240), ((int)Math.Round(image.BoundingBox.Left), (int)Math.Round(image.BoundingBox.Bottom)));
             }
 
-            var withText = _service.AddText2PDF(_contract, "hello", 2, 100, 300, 200, 0, 12);
+            var withText = _service.AddText2PDF(_contract, "שלום hello", 2, 100, 300, 200, 0, 12);
+            Assert.Equal(2, Assert.Single(_service.GetTextPosition(withText, "שלום")).Page);
             var hello = Assert.Single(_service.GetTextPosition(withText, "hello"));
             Assert.Equal(2, hello.Page);
             Assert.InRange(hello.X1, 99, 102);

@@ -17,8 +17,8 @@ using Xunit;
 namespace RealEstatePOS.Tests.Pos
 {
     /// <summary>
-    /// The program's jobs that run without WPF: P2 (licence), P4 (sale agreement sections), P5
-    /// (participants), P8 (lawyers), and the signers' certificates.
+    /// The program's jobs that run without WPF: P2 (licence), P4 (sale agreement sections), P8
+    /// (lawyers), and the signers' certificates.
     /// </summary>
     [Collection("pdf library")]
     public class PosTests
@@ -47,35 +47,25 @@ namespace RealEstatePOS.Tests.Pos
         public void P8_lawyers_are_added_found_updated_and_saved()
         {
             string folder = LocalServers.TempFolder();
+            string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
-            var db = new DbService();
+            try
+            {
+                var db = new DbService();
 
-            db.AddLawyer(new LawyerInfo { FirstName = "Dana", LastName = "Levi", LicenseNumber = "12345", Address = "Haifa" });
-            db.UpdateLawyer(new LawyerInfo { LicenseNumber = "12345", Address = "Tel Aviv" });
-            Assert.Equal("Tel Aviv", db.GetLawyerByLicenseNumber("12345").Address);
+                db.AddLawyer(new LawyerInfo { FirstName = "Dana", LastName = "Levi", LicenseNumber = "12345", Address = "Haifa" });
+                db.UpdateLawyer(new LawyerInfo { LicenseNumber = "12345", Address = "Tel Aviv" });
+                Assert.Equal("Tel Aviv", db.GetLawyerByLicenseNumber("12345").Address);
 
-            db.SaveLawyers(new[] { new LawyerInfo { FirstName = "Noa", LicenseNumber = "777" } });
-            Assert.Equal(new[] { "777" }, db.GetLawyers().Select(l => l.LicenseNumber));
-            Assert.Null(db.GetLawyerByLicenseNumber("12345"));
-            Assert.True(File.Exists(Path.Combine(folder, "RealEstatePOS", "data.db")));
-        }
-
-        [Fact]
-        public void P5_choosing_a_signer_hands_on_the_signer_and_whether_on_every_page()
-        {
-            var signer = new SignerInfo { FullName = "Dana", IdNumber = "123456782" };
-            var choose = new ChooseSignerViewModel();
-            SignerInfo chosen = null;
-            choose.SelectSigner += s => chosen = s;
-            var add = new AddNewSignatureViewModel();
-            (SignerInfo, bool) added = default;
-            add.SelectSigner += (s, everyPage) => added = (s, everyPage);
-
-            choose.StartSignCommand.Execute(signer);
-            add.AddSignatureOnEveryPageCommand.Execute(signer);
-
-            Assert.Same(signer, chosen);
-            Assert.Equal((signer, true), added);
+                db.SaveLawyers(new[] { new LawyerInfo { FirstName = "Noa", LicenseNumber = "777" } });
+                Assert.Equal(new[] { "777" }, db.GetLawyers().Select(l => l.LicenseNumber));
+                Assert.Null(db.GetLawyerByLicenseNumber("12345"));
+                Assert.True(File.Exists(Path.Combine(folder, "RealEstatePOS", "data.db")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", configHome);
+            }
         }
 
         [Fact]

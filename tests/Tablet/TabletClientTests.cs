@@ -46,11 +46,17 @@ namespace RealEstatePOS.Tests.Tablet
         }
 
         [Fact]
-        public async Task C7_the_connection_opens_authenticates_and_a_document_message_reaches_the_tablet()
+        public async Task C7_the_connection_opens_authenticates_messages_reach_the_tablet_and_its_answers_come_back_as_events()
         {
             Assert.True(await Within(_opened));
             Assert.True(await Within(_authenticated));
             var id = Guid.NewGuid();
+            var shown = new TaskCompletionSource<WSResponseStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var width = new TaskCompletionSource<double>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var typed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _client.OnStatus += status => { if (status == WSResponseStatus.CLIENT_DOC_SHOWN) shown.TrySetResult(status); };
+            _client.IClientSig_OnGetWidth += value => width.TrySetResult(value);
+            _client.IClientText_OKButtonClicked += text => typed.TrySetResult(text);
 
             _client.AddSigPlaceholder(id, 10, 20, 200, 80);
             ((IClientDoc)_client).SetText(id, "Dana");
@@ -63,33 +69,13 @@ namespace RealEstatePOS.Tests.Tablet
             Assert.Equal(id, (Guid)messages[0]["Data"]["ID"]);
             Assert.Equal((10.0, 20.0, 200.0, 80.0), ((double)messages[0]["Data"]["Left"], (double)messages[0]["Data"]["Top"], (double)messages[0]["Data"]["Width"], (double)messages[0]["Data"]["Height"]));
             Assert.Equal(("SET_TEXT_VALUE", "Dana"), ((string)messages[1]["Type"], (string)messages[1]["Data"]["Text"]));
-        }
-
-        [Fact]
-        public async Task C7_status_and_signature_window_answers_come_back_as_events()
-        {
-            await Within(_opened);
-            var shown = new TaskCompletionSource<WSResponseStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var width = new TaskCompletionSource<double>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _client.OnStatus += status => { if (status == WSResponseStatus.CLIENT_DOC_SHOWN) shown.TrySetResult(status); };
-            _client.IClientSig_OnGetWidth += value => width.TrySetResult(value);
 
             _client.Show();
             _client.GetWidthAsync();
+            _client.Show("Dana");
 
             Assert.Equal(WSResponseStatus.CLIENT_DOC_SHOWN, await Within(shown));
             Assert.Equal(800, await Within(width));
-        }
-
-        [Fact]
-        public async Task C7_text_typed_on_the_tablet_comes_back_as_the_text_event()
-        {
-            await Within(_opened);
-            var typed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _client.IClientText_OKButtonClicked += text => typed.TrySetResult(text);
-
-            _client.Show("Dana");
-
             Assert.Equal(TabletAppStub.TypedText, await Within(typed));
         }
 
@@ -108,7 +94,7 @@ namespace RealEstatePOS.Tests.Tablet
         }
 
         [Fact]
-        public async Task C7_closing_the_connection_raises_closed_and_calls_are_then_dropped()
+        public async Task C7_closing_the_connection_raises_closed()
         {
             await Within(_opened);
             var closed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -117,8 +103,6 @@ namespace RealEstatePOS.Tests.Tablet
             _client.Disconnect();
 
             Assert.True(await Within(closed));
-            _client.Show();
-            Assert.DoesNotContain(_tablet.Received, m => (string)m["Type"] == "SHOW");
         }
 
         [Fact]

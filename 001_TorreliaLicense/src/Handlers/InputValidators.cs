@@ -34,7 +34,7 @@ namespace Torrelia.License.Handlers
         /// <summary>
         /// Nine digits with a check digit. Digits are weighted 1,2,1,2,…, two-digit products are
         /// reduced by 9, and the sum must be a multiple of 10: "123456782" sums to 40 and passes. A
-        /// non-digit makes Int32.Parse throw FormatException.
+        /// non-digit makes the ID invalid.
         /// </summary>
         private static bool IsValidID(string id)
         {
@@ -48,7 +48,8 @@ namespace Torrelia.License.Handlers
                 int sum = 0, incNum;
                 for (int i = 0; i < 9; i++)
                 {
-                    incNum = Int32.Parse(id[i].ToString());
+                    if (!Int32.TryParse(id[i].ToString(), out incNum))
+                        return false;
 
                     incNum *= i % 2 + 1;
 

@@ -33,7 +33,7 @@ namespace RealEstatePOS.IOC
         public WorkingMode CurrentWorkingMode { get; set; }
 
         /// <summary>
-        /// Has no setter outside this class and is not assigned here, so it stays null.
+        /// The paths that DocModifiedMsg has reported, changed or not; a save takes its path out.
         /// </summary>
         public ConcurrentDictionary<string, string> ModifiedFiles { get; private set; } = new ConcurrentDictionary<string, string>();
     }

@@ -114,7 +114,7 @@ namespace RealEstatePOS.Tests.Pdf
         }
 
         [Fact]
-        public void A_signed_PDF_verifies_with_the_certificate()
+        public void A_signed_PDF_verifies_with_the_certificate_and_a_new_field_lands_where_it_was_placed_on_a_turned_page()
         {
             using (var rsa = RSA.Create(2048))
             {
@@ -130,6 +130,9 @@ namespace RealEstatePOS.Tests.Pdf
                 Assert.True(pkcs7.Verify());
                 Assert.Equal("Dana Lawyer", PdfPkcs7.GetSubjectFields(pkcs7.SigningCertificate).GetField("CN"));
                 Assert.True(form.SignatureCoversWholeDocument("seller"));
+
+                var turned = _service.SignPDF(_service.RotatePDF(_contract, 90), null, ImageFormat.IFF_PNG, 100, 50, 150, 60, 1, new[] { "new" }, true, certificate, DigestAlgorithm.SHA256, null);
+                Assert.Equal(new float[] { 1, 100, 595 - 50 - 60, 250, 595 - 50 }, new PdfReader(turned).AcroFields.GetFieldPositions("new"));
             }
         }
 

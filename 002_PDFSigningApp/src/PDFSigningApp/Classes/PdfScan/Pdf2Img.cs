@@ -360,7 +360,7 @@ namespace PDFSigningApp.Classes.PdfScan
             }
             if (isNewField)
             {
-              var pageSize = reader.GetPageSize(page);
+              var pageSize = reader.GetPageSizeWithRotation(page);
               float bottom = (float)(pageSize.Top - pdfY - pdfH);
               appearance.SetVisibleSignature(new PdfRect((float)pdfX, bottom, (float)(pdfX + pdfW), (float)(bottom + pdfH)), page, fieldName);
             }

@@ -16,8 +16,9 @@ namespace PDFSigningApp.Classes.WebSocket
   /// <summary>
   /// The signing app on the tablet, over one WebSocket (ws://ip:port/). Every call sends
   /// {"Type": WSMessageType, "Data": {...}} as JSON; every {"Type": WSResponseType, "Data": {...}}
-  /// that comes back raises the matching event, on the receiving thread. Images travel as Base64
-  /// PNG or JPEG. While suspended, or before the connection is open, calls are dropped.
+  /// that comes back raises the matching event, on the receiving thread (strokes, which are WPF
+  /// shapes, on the application's UI thread). Images travel as Base64 PNG or JPEG. While
+  /// suspended, or before the connection is open, calls are dropped.
   /// </summary>
   class TabletClient : IClientDoc, IClientSig, IClientText, IClientCamera, IClientConnection
   {
@@ -187,15 +188,19 @@ namespace PDFSigningApp.Classes.WebSocket
 
     private void RaiseLine(JObject data)
     {
-      IClientSig_OnCanvasUpdated?.Invoke(new Line { X1 = (double)data["X1"], Y1 = (double)data["Y1"], X2 = (double)data["X2"], Y2 = (double)data["Y2"] }, null);
+      Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+        IClientSig_OnCanvasUpdated?.Invoke(new Line { X1 = (double)data["X1"], Y1 = (double)data["Y1"], X2 = (double)data["X2"], Y2 = (double)data["Y2"] }, null)));
     }
 
     private void RaiseRect(JObject data)
     {
-      var rectangle = new System.Windows.Shapes.Rectangle { Width = (double)data["Width"], Height = (double)data["Height"] };
-      System.Windows.Controls.Canvas.SetLeft(rectangle, (double)data["Left"]);
-      System.Windows.Controls.Canvas.SetTop(rectangle, (double)data["Top"]);
-      IClientSig_OnCanvasUpdated?.Invoke(null, rectangle);
+      Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+      {
+        var rectangle = new System.Windows.Shapes.Rectangle { Width = (double)data["Width"], Height = (double)data["Height"] };
+        System.Windows.Controls.Canvas.SetLeft(rectangle, (double)data["Left"]);
+        System.Windows.Controls.Canvas.SetTop(rectangle, (double)data["Top"]);
+        IClientSig_OnCanvasUpdated?.Invoke(null, rectangle);
+      }));
     }
 
     private void RaiseClean() => IClientSig_OnCanvasUpdated?.Invoke(null, null);

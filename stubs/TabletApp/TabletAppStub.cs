@@ -25,6 +25,7 @@ namespace TabletApp
     {
         public const string TypedText = "typed on the tablet";
         private readonly HttpListener listener = new HttpListener();
+        private readonly ConcurrentBag<Task> serving = new ConcurrentBag<Task>();
         private string text = "";
 
         /// <summary>One connection: its challenge, its signature fields' sizes and the field shown.</summary>
@@ -56,12 +57,17 @@ namespace TabletApp
                         continue;
                     }
                     var socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
-                    _ = Task.Run(() => Serve(socket));
+                    serving.Add(Task.Run(() => Serve(socket)));
                 }
             });
         }
 
-        public void Stop() => listener.Close();
+        /// <summary>Waits for the connections served to end, then stops listening.</summary>
+        public void Stop()
+        {
+            Task.WaitAll(serving.ToArray(), TimeSpan.FromSeconds(10));
+            listener.Close();
+        }
 
         private async Task Serve(WebSocket socket)
         {

@@ -119,13 +119,8 @@ namespace RealEstatePOS.Tests.License
             Assert.Equal(DateTime.UtcNow.Date.AddDays(30), expiration.ExpirationDate.Date);
             var validity = _manager.Validate(new ValidateLicenseRequest { ValidationType = LicenseValidationType.AppUserStorage, Counters = new string[0], Permissions = new string[0] });
             Assert.Equal(LicenseStatuses.Offline | LicenseStatuses.WrongSignature, validity.Status);
-        }
 
-        [Fact]
-        public void L3_a_licence_of_another_machine_does_not_belong_here()
-        {
             StoreLicense(hashes: new[] { "0123456789" });
-
             Assert.False(_manager.IsLicenseBelongToCurrentMachine());
         }
 

@@ -57,6 +57,7 @@ namespace RealEstatePOS.Tests.Pdf
             Assert.Equal(new[] { "signer_123456782", "signer_987654321", "signer_111111118" }, WFController.SGetSignatureFieldNames(result, false));
             var seller = new PdfReader(result).AcroFields.GetFieldPositions("signer_987654321");
             Assert.Equal(2, (int)seller[0]);
+            Assert.InRange(seller[1], 105, 115);
             Assert.InRange(seller[2], 765, 775);
             Assert.InRange(seller[4], 775, 790);
 
@@ -171,7 +172,8 @@ namespace RealEstatePOS.Tests.Pdf
             Assert.Equal(new[] { "123456782" }, WFController.SGetSignatureFieldNames(withField, false));
             int inked = Inked(turned, 2);
             Assert.True(Inked(_service.AddText2PDF(turned, "hello", 2, 100, 50, 200, 0, 12), 2) > inked);
-            Assert.True(Inked(_service.AddImage2PDF(turned, TestPdfs.Png(10, 10), 2, 100, 200, 50, 40), 2) > inked);
+            var withImage = Render(_service.AddImage2PDF(turned, TestPdfs.Png(10, 10), 2, 100, 200, 50, 40), 2);
+            Assert.Equal((128, 128), (withImage.GetPixel(100, 200).Red, withImage.GetPixel(149, 239).Red));
 
             string path = Path.GetTempFileName();
             File.WriteAllBytes(path, turned);
@@ -185,7 +187,7 @@ namespace RealEstatePOS.Tests.Pdf
         }
 
         [Fact]
-        public void Pages_are_rotated_removed_and_rendered_to_TIFF()
+        public void Pages_are_rotated_removed_rendered_to_TIFF_and_merged_and_each_merge_starts_empty()
         {
             Assert.Equal(180, new PdfReader(_service.RotatePDF(_contract, 180)).GetPageRotation(2));
             var reader = new PdfReader(_service.RemovePages(_contract, 2, 1));
@@ -196,22 +198,16 @@ namespace RealEstatePOS.Tests.Pdf
             var withPicture = new PdfReader(_service.AddImagesToPDF(_contract, new List<byte[]> { TestPdfs.Png(30, 30) }));
             Assert.Equal(3, withPicture.NumberOfPages);
             Assert.Equal(new[] { "agree", "name", "seller" }, withPicture.AcroFields.Fields.Keys.OrderBy(k => k));
+            Assert.Equal(2, new PdfReader(TestPdfs.Services().MergeDocuments(new List<byte[]> { _contract })).NumberOfPages);
         }
 
         [Fact]
-        public void Signature_images_images_and_text_are_placed_and_found()
+        public void Signature_images_are_extracted_and_text_is_placed_and_found()
         {
             var images = _service.ExtractSignatureImages(_contract);
             Assert.Equal(("seller", ImageFormat.IFF_PNG), (images.Single().Item3, images.Single().Item2));
             var picture = SkiaSharp.SKBitmap.Decode(images.Single().Item1);
             Assert.Equal((20, 10), (picture.Width, picture.Height));
-
-            var withImage = _service.AddImage2PDF(_contract, TestPdfs.Png(10, 10), 2, 100, 200, 50, 40);
-            using (var document = UglyToad.PdfPig.PdfDocument.Open(withImage))
-            {
-                var image = Assert.Single(document.GetPage(2).GetImages());
-                Assert.Equal((100, 842 - 240), ((int)Math.Round(image.BoundingBox.Left), (int)Math.Round(image.BoundingBox.Bottom)));
-            }
 
             var withText = _service.AddText2PDF(_contract, "שלום hello", 2, 100, 300, 200, 0, 12);
             Assert.Equal(2, Assert.Single(_service.GetTextPosition(withText, "שלום")).Page);

@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using iTextSharp.text.pdf;
 using PDFSigningApp.Classes;
 using PDFSigningApp.Classes.PdfScan;
 using Xunit;
@@ -11,7 +9,7 @@ namespace RealEstatePOS.Tests.Pdf
 {
     /// <summary>
     /// The PDF engine (C12's PDF side) through PdfServicesDebenu, behind the library's check: what
-    /// the Pdf2Img tests do not reach (rendering, merging, refusals).
+    /// the Pdf2Img tests do not reach (rendering, refusals).
     /// </summary>
     [Collection("pdf library")]
     public class PdfServicesDebenuTests
@@ -35,16 +33,6 @@ namespace RealEstatePOS.Tests.Pdf
             {
                 _pdf.RemoveDocument();
             }
-        }
-
-        [Fact]
-        public void Documents_are_merged_and_the_list_starts_empty_each_time()
-        {
-            var once = new PdfReader(_pdf.MergeDocuments(new List<byte[]> { _contract, _contract }));
-            var again = new PdfReader(_pdf.MergeDocuments(new List<byte[]> { _contract }));
-
-            Assert.Equal(4, once.NumberOfPages);
-            Assert.Equal(2, again.NumberOfPages);
         }
 
         [Fact]

@@ -19,8 +19,7 @@ namespace RealEstatePOS.IOC
             {
                 return _CurrentParticipants;
             }
-            // Every assignment is pushed to SignerInfosSub, so the subject must be set before this
-            // property is first assigned.
+            // Every assignment is pushed to SignerInfosSub.
             set
             {
                 _CurrentParticipants = value;

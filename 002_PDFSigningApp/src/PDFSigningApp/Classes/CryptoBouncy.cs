@@ -135,7 +135,7 @@ namespace PDFSigningApp.Classes
         /// </summary>
         internal static int GetSigSize(X509Certificate2 xcer, HashAlgorithm hashAlg, bool tsa, string tsaServer)
         {
-            var arr = s_cachedSizes.Where(a => a.Cert.Thumbprint == xcer.Thumbprint && a.Tsa == tsa && a.HashAlg == hashAlg.GetType().FullName).ToArray();
+            var arr = s_cachedSizes.Where(a => a.Cert.Thumbprint == xcer.Thumbprint && a.Tsa == tsa && a.HashAlg == hashAlg.GetType().Name).ToArray();
             if (arr.Length == 0)
             {
                 return DEFAULT_SIG_SIZE;
@@ -150,13 +150,13 @@ namespace PDFSigningApp.Classes
         /// </summary>
         internal static void SetSigSize(X509Certificate2 xcer, HashAlgorithm hashAlg, bool tsa, string tsaServer, int size)
         {
-            var arr = s_cachedSizes.Where(a => a.Cert.Thumbprint == xcer.Thumbprint && a.Tsa == tsa && a.HashAlg == hashAlg.GetType().FullName).ToArray();
+            var arr = s_cachedSizes.Where(a => a.Cert.Thumbprint == xcer.Thumbprint && a.Tsa == tsa && a.HashAlg == hashAlg.GetType().Name).ToArray();
             if (arr.Length == 0)
             {
                 s_cachedSizes.Add(new SignatureAttributes()
                 {
                     Cert = xcer,
-                    HashAlg = hashAlg.GetType().FullName,
+                    HashAlg = hashAlg.GetType().Name,
                     Size = size + SIG_MARGIN_SIZE,
                     Tsa = tsa
                 });

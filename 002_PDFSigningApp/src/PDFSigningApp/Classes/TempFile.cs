@@ -4,7 +4,8 @@ using System.IO;
 namespace PDFSigningApp.Classes
 {
   /// <summary>
-  /// A temporary file name that is deleted on Dispose; cast to string for its path.
+  /// A temporary file name that is deleted on Dispose, or when it is collected; cast to string for
+  /// its path.
   /// </summary>
   class TempFile : IDisposable
   {
@@ -17,12 +18,18 @@ namespace PDFSigningApp.Classes
 
     public static TempFile New() => new TempFile(Path.GetTempFileName());
 
+    ~TempFile()
+    {
+      Dispose();
+    }
+
     public static explicit operator string(TempFile file) => file.path;
 
     public void Dispose()
     {
       if (File.Exists(path))
         File.Delete(path);
+      GC.SuppressFinalize(this);
     }
   }
 

@@ -906,8 +906,6 @@ namespace PDFSigningApp.Classes.PdfScan
             var row = new List<string>();
             while (csvReader.ReadRow(row))
             {
-              if (row.Count < 11)
-                continue;
               // The last CSV column holds the text; columns 5, 6, 9 and 10 supply the coordinates
               // used below.
               var text = row[row.Count - 1];

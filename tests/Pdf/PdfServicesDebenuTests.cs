@@ -1,8 +1,11 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using PDFSigningApp.Classes;
 using PDFSigningApp.Classes.PdfScan;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
 using Xunit;
 
 namespace RealEstatePOS.Tests.Pdf
@@ -28,6 +31,34 @@ namespace RealEstatePOS.Tests.Pdf
                 Assert.Equal(new byte[] { 0xFF, 0xD8 }, jpeg.Take(2));
                 var bitmap = SkiaSharp.SKBitmap.Decode(jpeg);
                 Assert.Equal(595, bitmap.Width, 1.0);
+            }
+            finally
+            {
+                _pdf.RemoveDocument();
+            }
+        }
+
+        [Fact]
+        public void A_field_is_found_by_the_size_of_its_own_page_whichever_page_is_selected()
+        {
+            using (var ms = new MemoryStream())
+            {
+                var document = new Document(PageSize.A4);
+                var writer = PdfWriter.GetInstance(document, ms);
+                document.Open();
+                document.Add(new Paragraph("one"));
+                document.SetPageSize(PageSize.A5);
+                document.NewPage();
+                document.Add(new Paragraph("two"));
+                writer.AddAnnotation(new TextField(writer, new Rectangle(100, 300, 250, 330), "city").GetTextField());
+                document.Close();
+                Assert.True(_pdf.LoadPdf(ms.ToArray()));
+            }
+            try
+            {
+                var city = _pdf.GetTextFieldData().Single();
+                _pdf.PageWidth(1);
+                Assert.True(_pdf.DoesFieldExist(city));
             }
             finally
             {

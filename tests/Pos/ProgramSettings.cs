@@ -1,10 +1,11 @@
-using System.Configuration;
+using System.Collections.Generic;
+using PDFSigningApp.Classes;
 
 namespace RealEstatePOS.Tests.Pos
 {
     /// <summary>
-    /// The program's appSettings, as the test host's configuration file holds them: the tests
-    /// point the licence server, the licence store and the fonts at this machine.
+    /// The program's appSettings, written as the signing control's settings are: the tests point
+    /// the licence server, the licence store and the fonts at this machine.
     /// </summary>
     internal static class ProgramSettings
     {
@@ -13,13 +14,7 @@ namespace RealEstatePOS.Tests.Pos
         public static void Set(string key, string value)
         {
             lock (Sync)
-            {
-                var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                config.AppSettings.Settings.Remove(key);
-                config.AppSettings.Settings.Add(key, value);
-                config.Save(ConfigurationSaveMode.Modified);
-                ConfigurationManager.RefreshSection("appSettings");
-            }
+                AppSettingsData.ApplySettings(new Dictionary<string, string> { [key] = value });
         }
     }
 }

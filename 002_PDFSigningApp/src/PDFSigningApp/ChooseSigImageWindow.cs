@@ -168,8 +168,11 @@ namespace PDFSigningApp
                         string comdadir = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
                         string comdappdir = Path.Combine(comdadir, "Torrelia");
                         string comdastampsdir = Path.Combine(comdappdir, "Stamps");
-                        // Uploading a file with the same name replaces the existing stamp.
-                        File.Copy(imagefilepath, Path.Combine(comdastampsdir, Path.GetFileName(imagefilepath)), true);
+                        // Uploading a file with the same name replaces the existing stamp; a file
+                        // chosen from the stamps folder itself is already there.
+                        string stampfilepath = Path.GetFullPath(Path.Combine(comdastampsdir, Path.GetFileName(imagefilepath)));
+                        if (!string.Equals(Path.GetFullPath(imagefilepath), stampfilepath, StringComparison.OrdinalIgnoreCase))
+                            File.Copy(imagefilepath, stampfilepath, true);
                     }
                 }
                 ReloadStamps();

@@ -222,11 +222,11 @@ namespace PDFSigningApp
 
         /// <summary>
         /// This reads the horizontal desktop DPI from the screen device context and divides it by
-        /// 96; e.g. 120 dpi gives 1.25. The Graphics object is never disposed.
+        /// 96; e.g. 120 dpi gives 1.25.
         /// </summary>
         private float GetScalingFactor()
         {
-            System.Drawing.Graphics g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
+            using System.Drawing.Graphics g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
             float desktopDpi = g.DpiX;
             float result = desktopDpi / 96;
             return result;

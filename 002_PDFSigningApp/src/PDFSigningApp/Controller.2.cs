@@ -78,16 +78,12 @@ namespace PDFSigningApp
         else
         {
           log.Debug("SetSignatureBackgroundForField, loading image...");
-          using (MemoryStream ms = new MemoryStream(image))
+          // The stream is not disposed because GDI+ Image.FromStream needs it open for the whole
+          // life of the bitmap, which is kept in the map and drawn again later.
+          MemoryStream ms = new MemoryStream(image);
           {
             var bmp = (Bitmap) System.Drawing.Image.FromStream(ms);
-            bsrc = Imaging.CreateBitmapSourceFromHBitmap(
-              bmp.GetHbitmap(),
-              IntPtr.Zero,
-              Int32Rect.Empty,
-              BitmapSizeOptions.FromEmptyOptions());
-            // The Bitmap is kept in the map while the stream it came from is disposed when the
-            // using block ends.
+            bsrc = bmp.ToBitmapSource();
             _signature2background[fieldName] = bmp;
             
             // sends and set the new bitmap once
@@ -199,13 +195,9 @@ namespace PDFSigningApp
       if (newSigFieldInfo.Background != null)
       {
         using (MemoryStream ms = new MemoryStream(newSigFieldInfo.Background))
+        using (var bmp = System.Drawing.Image.FromStream(ms) as Bitmap)
         {
-          var bmp = System.Drawing.Image.FromStream(ms) as Bitmap;
-          var bsrc = Imaging.CreateBitmapSourceFromHBitmap(
-            bmp.GetHbitmap(),
-            IntPtr.Zero,
-            Int32Rect.Empty,
-            BitmapSizeOptions.FromEmptyOptions());
+          var bsrc = bmp.ToBitmapSource();
 
           // add image to the new signature
           resizingControl.Content = new Image { Source = bsrc, IsHitTestVisible = false};
@@ -433,13 +425,16 @@ namespace PDFSigningApp
       {
         log.Debug("Setting signing certificate for field: " + field);
         // The certificate is stored per field name, and "*" is the default key. A later call with
-        // the same field replaces the earlier one. If loading fails, the error is logged and the
-        // previous entry stays in place.
+        // the same field replaces the earlier one. If loading fails, the error is logged, the
+        // previous entry is removed so no other certificate signs the field, and the caller gets
+        // the error.
         m_signingCertificateMap[field] = new X509Certificate2(certificate, password, X509KeyStorageFlags.UserKeySet | X509KeyStorageFlags.Exportable);
       }
       catch (Exception ex)
       {
         log.Error(ex);
+        m_signingCertificateMap.Remove(field);
+        throw;
       }
     }
     
@@ -654,11 +649,7 @@ namespace PDFSigningApp
 
       if (_defaultSignatureBackground != null)
       {
-        var bsrc = Imaging.CreateBitmapSourceFromHBitmap(
-          _defaultSignatureBackground.GetHbitmap(),
-          IntPtr.Zero,
-          Int32Rect.Empty,
-          BitmapSizeOptions.FromEmptyOptions());
+        var bsrc = _defaultSignatureBackground.ToBitmapSource();
         var brush = new ImageBrush(bsrc) { TileMode = TileMode.None, Stretch = Stretch.Uniform };
         sigButton.Background = brush;
       }

@@ -437,25 +437,14 @@ namespace PDFSigningApp
             {
                 background = _signature2background[sigName];
                 
-                // GetHbitmap creates a GDI bitmap handle each time this runs.
-                bitmapSource = 
-                    Imaging.CreateBitmapSourceFromHBitmap(
-                        background.GetHbitmap(), 
-                            IntPtr.Zero, 
-                                Int32Rect.Empty, 
-                                    BitmapSizeOptions.FromEmptyOptions());
+                bitmapSource = background.ToBitmapSource();
                 
                 m_clientSigWindow.SetSignatureForField(sigID, bitmapSource);
                 m_serverSigWindow.SetSignatureBackground(bitmapSource);
             }
             else if (background != null)
             {
-                bitmapSource = 
-                    Imaging.CreateBitmapSourceFromHBitmap(
-                        background.GetHbitmap(),
-                            IntPtr.Zero, 
-                                Int32Rect.Empty, 
-                                    BitmapSizeOptions.FromEmptyOptions());
+                bitmapSource = background.ToBitmapSource();
                 
                 m_clientSigWindow.SetSignatureBackground(bitmapSource);
                 m_serverSigWindow.SetSignatureBackground(bitmapSource);
@@ -676,19 +665,14 @@ namespace PDFSigningApp
                 }
                 else
                 {
-                    using (MemoryStream ms = new MemoryStream(image))
+                    // The stream is not disposed because GDI+ Image.FromStream needs it open for
+                    // the whole life of the bitmap, which is kept and drawn again later.
+                    MemoryStream ms = new MemoryStream(image);
                     {
-                        // The bitmap is created inside the using block while the stream is still
-                        // open.
                         _defaultSignatureBackground = 
                             (Bitmap)System.Drawing.Image.FromStream(ms);
 
-                        bitmapSource = 
-                            Imaging.CreateBitmapSourceFromHBitmap(
-                            _defaultSignatureBackground.GetHbitmap(), 
-                                IntPtr.Zero, 
-                                    Int32Rect.Empty,
-                                        BitmapSizeOptions.FromEmptyOptions());
+                        bitmapSource = _defaultSignatureBackground.ToBitmapSource();
 
                         m_clientDocWindow.SetSignatureBackground(bitmapSource);
                     }

@@ -171,7 +171,7 @@ namespace PDFSigningApp
       tfp.Text = value;
 
       log.Debug(string.Format("Setting text field value : {0} for field: {1}, ID: {2}", value, field, tfp.ID));
-      m_clientDocWindow.SetText(tfp.ID, value);
+      m_clientDocWindow?.SetText(tfp.ID, value);
     }
 
 

@@ -72,11 +72,11 @@ namespace PDFSigningApp
                 // while the other fades in.
                 ImageControls = new[] { myImage, myImage2 };
 
-                LoadImageFolder(strImagePath);
-
                 timerImageChange = new Timer();
                 timerImageChange.Interval = new TimeSpan(0, 0, IntervalTimer);
                 timerImageChange.Tick += TimerImageChange_Tick;
+
+                LoadImageFolder(strImagePath);
             }
             catch (Exception ex)
             {
@@ -120,7 +120,8 @@ namespace PDFSigningApp
             }
             else
             {
-                var random = new Random();
+                // Random.Shared may be called from the parallel query's threads.
+                var random = Random.Shared;
                 // Sorting on random.Next() shuffles the list once per load. Every image is decoded
                 // here up front, so a large folder costs memory and startup time.
                 var packets =
@@ -240,6 +241,13 @@ namespace PDFSigningApp
                 Microsoft.Win32.SystemEvents.DisplaySettingsChanging += SystemEvents_DisplaySettingsChanging;
                 Microsoft.Win32.SystemEvents.DisplaySettingsChanged += SystemEvents_DisplaySettingsChanged;
             }
+        }
+
+        protected override void OnClosed(EventArgs e)
+        {
+            Microsoft.Win32.SystemEvents.DisplaySettingsChanging -= SystemEvents_DisplaySettingsChanging;
+            Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= SystemEvents_DisplaySettingsChanged;
+            base.OnClosed(e);
         }
 
         private void SystemEvents_DisplaySettingsChanging(object sender, EventArgs e)

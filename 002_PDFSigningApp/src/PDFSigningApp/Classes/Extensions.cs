@@ -59,9 +59,13 @@ namespace PDFSigningApp.Classes
             if (field == null)
                 return;
 
-            // Nulling the backing field drops every subscriber at once instead of removing them
-            // one by one.
-            field.SetValue(target, null);
+            // An EVENT_ field is only the key of the handlers in the component's own Events list,
+            // so that entry is emptied; a delegate field is nulled, dropping every subscriber at
+            // once instead of removing them one by one.
+            if (field.Name.StartsWith("EVENT_"))
+                ((System.ComponentModel.EventHandlerList)target.GetType().GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target))[field.GetValue(target)] = null;
+            else
+                field.SetValue(target, null);
         }
 
         /// <summary>
@@ -161,6 +165,25 @@ namespace PDFSigningApp.Classes
             return System.Drawing.Image.FromStream(ms) as System.Drawing.Bitmap;
         }
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        static extern bool DeleteObject(IntPtr hObject);
+
+        /// <summary>
+        /// Copies the bitmap into a BitmapSource through a GDI handle, and deletes the handle.
+        /// </summary>
+        public static BitmapSource ToBitmapSource(this System.Drawing.Bitmap bitmap)
+        {
+            IntPtr hBitmap = bitmap.GetHbitmap();
+            try
+            {
+                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
+            }
+        }
+
         public static BitmapImage ToBitmapImage(this byte[] imgBuffer)
         {
             using (var ms = new MemoryStream(imgBuffer))
@@ -197,7 +220,7 @@ namespace PDFSigningApp.Classes
             double dpi = 96;
             int width = bitmapImage.PixelWidth;
             int height = bitmapImage.PixelHeight;
-            int stride = width * bitmapImage.Format.BitsPerPixel;
+            int stride = (width * bitmapImage.Format.BitsPerPixel + 7) / 8;
             byte[] pixelData = new byte[stride * height];
             bitmapImage.CopyPixels(pixelData, stride, 0);
             var _writeableBitmap = new WriteableBitmap(width, height, dpi, dpi, bitmapImage.Format, null);

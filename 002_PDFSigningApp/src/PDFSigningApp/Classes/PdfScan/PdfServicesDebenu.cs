@@ -629,6 +629,7 @@ namespace PDFSigningApp.Classes.PdfScan
 
               var page = pdflib.GetFormFieldPage(i);
               if (page != fieldData.Page) continue;
+              pdflib.SelectPage(page);
 
               if (Math.Abs(pdflib.GetFormFieldBound(i, 0) - (fieldData.RelLeft * pdflib.PageWidth())) < err &&
                   Math.Abs(pdflib.GetFormFieldBound(i, 1) - (fieldData.RelTop * pdflib.PageHeight())) < err &&
@@ -723,9 +724,10 @@ namespace PDFSigningApp.Classes.PdfScan
       }
 
       //merge all files into single pdf
-      var retFile = TempFile.New();
+      using var retFile = TempFile.New();
       var mergedFileList = pdflib.MergeFileList("MergedList", (string)retFile);
       pdflib.ClearFileList("MergedList");
+      tmpFiles.ForEach(tmp => tmp.Dispose());
       // The merge result is taken as a count, and anything below the number of inputs is treated
       // as failure.
       if (mergedFileList < documents.Count)
@@ -877,8 +879,8 @@ namespace PDFSigningApp.Classes.PdfScan
       if (pdflib != null)
       {
         pdflib.ReleaseLibrary();
-        pdflibLazy = new Lazy<PDFLibrary>(InitializeLibrary, LazyThreadSafetyMode.ExecutionAndPublication);
       }
+      pdflibLazy = new Lazy<PDFLibrary>(InitializeLibrary, LazyThreadSafetyMode.ExecutionAndPublication);
     }
 
     /// <summary>

@@ -83,6 +83,7 @@ namespace RealEstatePOS.Tests.Lawyer
 
             var (signer, dictionary) = Signature(signed, "seller");
             Assert.True(signer.Verify(DotNetUtilities.FromX509Certificate(certificate)));
+            Assert.Null(new CmsSignedData(dictionary.GetAsString(PdfName.Contents).GetOriginalBytes()).SignedContent);
             Assert.Equal("Dana Levi", dictionary.GetAsString(PdfName.Name).ToUnicodeString());
             var attribute = signer.UnsignedAttributes[PkcsObjectIdentifiers.IdAASignatureTimeStampToken];
             var token = new TimeStampToken(new CmsSignedData(attribute.AttrValues[0].GetEncoded()));

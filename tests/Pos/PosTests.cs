@@ -59,6 +59,8 @@ namespace RealEstatePOS.Tests.Pos
                 db.SaveLawyers(new[] { new LawyerInfo { FirstName = "Noa", LicenseNumber = "777" } });
                 Assert.Equal(new[] { "777" }, db.GetLawyers().Select(l => l.LicenseNumber));
                 Assert.Null(db.GetLawyerByLicenseNumber("12345"));
+                Assert.ThrowsAny<Exception>(() => db.SaveLawyers(new[] { new LawyerInfo { Id = 5, LicenseNumber = "1" }, new LawyerInfo { Id = 5, LicenseNumber = "2" } }));
+                Assert.Equal(new[] { "777" }, db.GetLawyers().Select(l => l.LicenseNumber));
                 Assert.True(File.Exists(Path.Combine(folder, "RealEstatePOS", "data.db")));
             }
             finally

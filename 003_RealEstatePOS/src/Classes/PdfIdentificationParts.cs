@@ -204,7 +204,6 @@ namespace RealEstatePOS.Classes
             // Signature field lawyer_val_{i} is 60 points tall, taller than the text rows;
             // GetUnsignedFields looks it up by this exact name.
             PdfFormField signature = stamper.AddSignature($"lawyer_val_{i}", newPage, PageSize.A4.Width - currentX - 100, pageHeight - vOffset, PageSize.A4.Width - currentX, pageHeight - vOffset - 60);
-            stamper.AddAnnotation(signature, newPage);
         }
 
         /// <summary>

@@ -75,7 +75,7 @@ namespace RealEstatePOS.Classes
                     gen.AddCertificates(Org.BouncyCastle.Utilities.Collections.CollectionUtilities.CreateStore(chainCerts));
                     // The content is empty and not encapsulated, which makes the signature
                     // detached.
-                    CmsSignedData signedData = gen.Generate(CmsSignedGenerator.Data, new CmsProcessableByteArray(new byte[0]), true);
+                    CmsSignedData signedData = gen.Generate(CmsSignedGenerator.Data, new CmsProcessableByteArray(new byte[0]), false);
                     try
                     {
                         log.Debug("adding timestamp...");

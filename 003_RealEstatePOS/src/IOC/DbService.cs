@@ -32,11 +32,13 @@ namespace RealEstatePOS.IOC
             using var db = new LiteDatabase(DbPath);
             var col = db.GetCollection<LawyerInfo>("lawyers");
 
-            // The delete and the insert run as separate operations; a failed insert leaves the
-            // collection empty.
+            // The delete and the insert run in one transaction; a failed insert is rolled back
+            // when the database closes uncommitted, so the stored lawyers stay.
+            db.BeginTrans();
             col.DeleteAll();
 
             col.InsertBulk(lawyers);
+            db.Commit();
         }
 
         public LawyerInfo GetLawyerByLicenseNumber(string licenseNumber)

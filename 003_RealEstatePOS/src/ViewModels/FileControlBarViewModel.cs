@@ -293,6 +293,7 @@ namespace RealEstatePOS.ViewModels
                 if (null == document)
                 {
                     MessageBox.Show($"לא ניתן לפתוח את הקובץ: {fileName}");
+                    IsLoaded = originalState;
                     continue;
                 }
 
@@ -330,6 +331,15 @@ namespace RealEstatePOS.ViewModels
                             return;
                         }
                     }
+                }
+                catch (Exception ex)
+                {
+                    // A file that is not a readable PDF is reported and skipped, as an unreadable
+                    // file is.
+                    log.Error(ex);
+                    MessageBox.Show($"לא ניתן לפתוח את הקובץ: {fileName}");
+                    IsLoaded = originalState;
+                    continue;
                 }
                 finally
                 {

@@ -94,8 +94,10 @@ namespace RealEstatePOS.ViewModels.Settings
             }
             else
             {
-                // Revert the change
+                // Revert the change, and tell the view that shows it
                 _MultiDocumentMode = !value;
+                OnPropertyChanged(nameof(MultiDocumentMode));
+                OnPropertyChanged(nameof(ShowMultiDocumentSignatureSpread));
             }
 
         }

@@ -23,8 +23,7 @@ namespace RealEstatePOS
         {
             var processes = Process.GetProcesses();
             var currentSessionID = Process.GetCurrentProcess().SessionId;
-            int numOfInstances = processes.Count(a => a.SessionId.Equals(currentSessionID) && a.ProcessName.ToLower().Contains("realestatepos"));
-            return numOfInstances;
+            return processes.Count(a => a.SessionId.Equals(currentSessionID) && a.ProcessName.ToLower().Contains("realestatepos"));
         }
 
 

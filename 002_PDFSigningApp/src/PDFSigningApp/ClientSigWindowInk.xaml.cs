@@ -228,8 +228,7 @@ namespace PDFSigningApp
         {
             using System.Drawing.Graphics g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
             float desktopDpi = g.DpiX;
-            float result = desktopDpi / 96;
-            return result;
+            return desktopDpi / 96;
         }
 
         private void Window_Closed(object sender, EventArgs e)

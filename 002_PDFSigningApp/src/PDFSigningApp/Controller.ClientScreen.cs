@@ -67,24 +67,24 @@ namespace PDFSigningApp
       m_clientCamera = camera;
       m_serverSigWindow = new ServerSigWindow(tablet);
 
-      tablet.OnStatus += status => Dispatcher.BeginInvoke((Action)(() => OnStatus?.Invoke(status)));
-      camera.OnStatus += status => Dispatcher.BeginInvoke((Action)(() => OnStatus?.Invoke(status)));
-      tablet.Opened_ClientConnection += () => Dispatcher.BeginInvoke((Action)(() =>
+      tablet.OnStatus += status => Dispatcher.BeginInvoke(() => OnStatus?.Invoke(status));
+      camera.OnStatus += status => Dispatcher.BeginInvoke(() => OnStatus?.Invoke(status));
+      tablet.Opened_ClientConnection += () => Dispatcher.BeginInvoke(() =>
       {
         OnConnection?.Invoke();
         Synchronize();
-      }));
-      tablet.Closed_ClientConnection += () => Dispatcher.BeginInvoke((Action)(() => OnDisconnected?.Invoke()));
-      tablet.OnSigClicked += id => Dispatcher.BeginInvoke((Action)(() =>
-        m_sig2Button.FirstOrDefault(s => s.Key.ID == id).Value?.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent))));
+      });
+      tablet.Closed_ClientConnection += () => Dispatcher.BeginInvoke(() => OnDisconnected?.Invoke());
+      tablet.OnSigClicked += id => Dispatcher.BeginInvoke(() =>
+        m_sig2Button.FirstOrDefault(s => s.Key.ID == id).Value?.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent)));
       tablet.OnTxtClicked += id => Dispatcher.BeginInvoke((Action)(() => m_textField2Button.FirstOrDefault(t => t.Key.ID == id).Value?.Focus()));
-      tablet.OnCheckboxStateChanged += (id, isChecked) => Dispatcher.BeginInvoke((Action)(() =>
+      tablet.OnCheckboxStateChanged += (id, isChecked) => Dispatcher.BeginInvoke(() =>
       {
         var checkBox = m_checkBoxField2CheckBox.FirstOrDefault(c => c.Key.ID == id).Value;
         if (checkBox != null)
           checkBox.IsChecked = isChecked;
-      }));
-      tablet.OnScrollChange += (horizontal, vertical) => Dispatcher.BeginInvoke((Action)(() =>
+      });
+      tablet.OnScrollChange += (horizontal, vertical) => Dispatcher.BeginInvoke(() =>
       {
         if (!m_syncScroll)
           return;
@@ -92,18 +92,18 @@ namespace PDFSigningApp
         scrollVwr.ScrollToHorizontalOffset(horizontal * (scrollVwr.ExtentWidth - scrollVwr.ViewportWidth));
         scrollVwr.ScrollToVerticalOffset(vertical * (scrollVwr.ExtentHeight - scrollVwr.ViewportHeight));
         EnableScrollerWithDelay();
-      }));
-      tablet.IClientText_OnText += text => Dispatcher.BeginInvoke((Action)(() => SetFocusedText(text)));
-      tablet.IClientText_OKButtonClicked += text => Dispatcher.BeginInvoke((Action)(() =>
+      });
+      tablet.IClientText_OnText += text => Dispatcher.BeginInvoke(() => SetFocusedText(text));
+      tablet.IClientText_OKButtonClicked += text => Dispatcher.BeginInvoke(() =>
       {
         SetFocusedText(text);
         pnlViewer.Focus();
-      }));
-      camera.IClientCamera_OnPictureTaken += picture => Dispatcher.BeginInvoke((Action)(() =>
+      });
+      camera.IClientCamera_OnPictureTaken += picture => Dispatcher.BeginInvoke(() =>
       {
         m_pictures.Add(picture);
         OnPictureTaken?.Invoke(picture);
-      }));
+      });
 
       _ = tablet.Connect();
       _ = camera.Connect();

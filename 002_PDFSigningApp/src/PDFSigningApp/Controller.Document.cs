@@ -164,7 +164,7 @@ namespace PDFSigningApp
       Canvas.SetTop(textBox, top + textField.Y1);
       EditTextSetClick(textBox, textField.ID);
       m_textField2Button.Add(textField, textBox);
-      Dispatcher.BeginInvoke((Action)(() => m_clientDocWindow?.AddTextButton(textField.ID, Canvas.GetLeft(textBox), Canvas.GetTop(textBox), textBox.Width, textBox.Height, textField.Text)), DispatcherPriority.ContextIdle);
+      Dispatcher.BeginInvoke(() => m_clientDocWindow?.AddTextButton(textField.ID, Canvas.GetLeft(textBox), Canvas.GetTop(textBox), textBox.Width, textBox.Height, textField.Text), DispatcherPriority.ContextIdle);
     }
 
     private byte[] AddImages(byte[] pdf, List<byte[]> images) => pdf2ImgService.AddImagesToPDF(pdf, images);

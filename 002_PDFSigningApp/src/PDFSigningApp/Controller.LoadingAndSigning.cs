@@ -550,7 +550,7 @@ namespace PDFSigningApp
                     // Shown once the dialog is up: ShowDialog disables the windows already open,
                     // and the local ink window is where the signer signs.
                     if (!m_isAltMode) 
-                        Dispatcher.BeginInvoke((Action)(() => m_clientSigWindow?.Show(sigID)));
+                        Dispatcher.BeginInvoke(() => m_clientSigWindow?.Show(sigID));
 
                     SignatureWindowOpened?.Invoke();
                     

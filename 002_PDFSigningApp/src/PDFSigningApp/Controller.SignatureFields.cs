@@ -510,7 +510,7 @@ namespace PDFSigningApp
           // handler has returned.
           if (invoke)
           {
-            this.Dispatcher.BeginInvoke((Action)(() => { sigButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); }));
+            this.Dispatcher.BeginInvoke(() => { sigButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); });
           }
         };
         storyboard.Begin();
@@ -673,7 +673,7 @@ namespace PDFSigningApp
       // position and size read back are the ones in effect.
       if (!AppSettingsData.AcceptSigFields.Any() || AppSettingsData.AcceptSigFields.Any(sigPosition.Name.StartsWith))
       {
-        this.Dispatcher.BeginInvoke((Action)(() =>
+        this.Dispatcher.BeginInvoke(() =>
         {
           m_clientDocWindow?.AddSigPlaceholder(
             sigPosition.ID,
@@ -681,7 +681,7 @@ namespace PDFSigningApp
             Canvas.GetTop(sigButton),
             sigButton.Width,
             sigButton.Height);
-        }), DispatcherPriority.ContextIdle);
+        }, DispatcherPriority.ContextIdle);
       }
 
       // Only fields created as new and without the new-signature prefix in the field name get a
@@ -721,8 +721,7 @@ namespace PDFSigningApp
     {
       try
       {
-        var result = pdf2ImgService.ConvertPdf2Tiff(buffer);
-        return result;
+        return pdf2ImgService.ConvertPdf2Tiff(buffer);
       }
       catch (Exception ex)
       {

@@ -35,13 +35,13 @@ using System.Diagnostics;
 
 namespace PDFSigningApp
 {
-	public partial class Controller : System.Windows.Controls.UserControl, PDFSigningApp.Interfaces.IController
+	public partial class Controller : UserControl, IController
 	{
-		private void CheckBoxGroupCreate(PDFSigningApp.Classes.CheckBoxGroup chkGroup)
+		private void CheckBoxGroupCreate(CheckBoxGroup chkGroup)
         {
-            foreach (PDFSigningApp.Classes.CheckBoxFieldPosition checkFieldPosition in (System.Collections.Generic.IEnumerable<PDFSigningApp.Classes.CheckBoxFieldPosition>)chkGroup.Fields)
+            foreach (CheckBoxFieldPosition checkFieldPosition in chkGroup.Fields)
             {
-                System.Windows.Controls.CheckBox checkBox = new System.Windows.Controls.CheckBox()
+                CheckBox checkBox = new CheckBox()
                 {
                     Width = checkFieldPosition.Width,
                     Height = checkFieldPosition.Height,
@@ -49,38 +49,38 @@ namespace PDFSigningApp
                 };
                 // Field coordinates are relative to their page, so the page image's canvas offset
                 // is added to place the box on the shared canvas.
-                double left = System.Windows.Controls.Canvas.GetLeft((System.Windows.UIElement)this.m_page2pic[checkFieldPosition.Page]);
-                double top = System.Windows.Controls.Canvas.GetTop((System.Windows.UIElement)this.m_page2pic[checkFieldPosition.Page]);
-                this.pnlViewer.Children.Add((System.Windows.UIElement)checkBox);
-                System.Windows.Controls.Canvas.SetLeft((System.Windows.UIElement)checkBox, left + checkFieldPosition.X1);
-                System.Windows.Controls.Canvas.SetTop((System.Windows.UIElement)checkBox, top + checkFieldPosition.Y1);
-                System.Windows.Controls.Canvas.SetRight((System.Windows.UIElement)checkBox, left + checkFieldPosition.X2);
-                System.Windows.Controls.Canvas.SetBottom((System.Windows.UIElement)checkBox, top + checkFieldPosition.Y2);
-                checkBox.IsChecked = new System.Nullable<bool>(checkFieldPosition.IsChecked);
-                checkBox.Tag = (object)checkFieldPosition;
-                checkBox.Background = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb((byte)232, (byte)byte.MaxValue, (byte)224));
-                checkBox.Padding = new System.Windows.Thickness(0.0);
+                double left = Canvas.GetLeft(this.m_page2pic[checkFieldPosition.Page]);
+                double top = Canvas.GetTop(this.m_page2pic[checkFieldPosition.Page]);
+                this.pnlViewer.Children.Add(checkBox);
+                Canvas.SetLeft(checkBox, left + checkFieldPosition.X1);
+                Canvas.SetTop(checkBox, top + checkFieldPosition.Y1);
+                Canvas.SetRight(checkBox, left + checkFieldPosition.X2);
+                Canvas.SetBottom(checkBox, top + checkFieldPosition.Y2);
+                checkBox.IsChecked = checkFieldPosition.IsChecked;
+                checkBox.Tag = checkFieldPosition;
+                checkBox.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(232, byte.MaxValue, 224));
+                checkBox.Padding = new Thickness(0.0);
                 this.CheckBoxSetClick(checkBox);
                 this.m_checkBoxField2CheckBox.Add(checkFieldPosition, checkBox);
                 this.m_checkBoxField2CheckBoxGroup.Add(checkFieldPosition, chkGroup);
                 // Posted at ContextIdle so the client receives the position after layout has run
                 // for the new box.
-                this.Dispatcher.BeginInvoke((System.Delegate)(System.Action)(() => this.m_clientDocWindow?.AddCheckBox(checkFieldPosition.ID, System.Windows.Controls.Canvas.GetLeft((System.Windows.UIElement)checkBox), System.Windows.Controls.Canvas.GetTop((System.Windows.UIElement)checkBox), checkBox.Width, checkBox.Height, chkGroup.Name, checkFieldPosition.IsChecked)), DispatcherPriority.ContextIdle);
+                this.Dispatcher.BeginInvoke(() => this.m_clientDocWindow?.AddCheckBox(checkFieldPosition.ID, Canvas.GetLeft(checkBox), Canvas.GetTop(checkBox), checkBox.Width, checkBox.Height, chkGroup.Name, checkFieldPosition.IsChecked), DispatcherPriority.ContextIdle);
             }
         }
         
         private void EditTextSetClick(TextBox textFieldButton, Guid textFieldID)
         {
-            textFieldButton.GotFocus += (RoutedEventHandler)((o, e) =>
+            textFieldButton.GotFocus += (o, e) =>
             {
                 this.m_enableEmitScrollEvents = false;
                 if (!m_isAltMode)
                     this.m_clientDocWindow.Show();
                 this.m_clientTextWindow.Show(textFieldButton.Text);
                 this.EnableScrollerWithDelay();
-            });
+            };
 
-            textFieldButton.TextChanged += (TextChangedEventHandler)((o, e) =>
+            textFieldButton.TextChanged += (o, e) =>
             {
                 if (m_isReadonlyTextBox)
                     return;
@@ -106,15 +106,15 @@ namespace PDFSigningApp
                 {
                     log.Warn("Document is still loading, ignoring text change...");
                 }
-            });
+            };
 
-            textFieldButton.LostFocus += (RoutedEventHandler)((o, e) =>
+            textFieldButton.LostFocus += (o, e) =>
             {
                 this.m_clientTextWindow.Hide();
                 var textFieldPosition = textFieldButton.Tag as TextFieldPosition;
                 if (this.m_controlStatus == ControlStatus.IDLE)
                     this.m_clientDocWindow.SetText(textFieldPosition.ID, textFieldPosition.Text);
-            });
+            };
         }
         
         private void CheckBoxSetClick(CheckBox checkBox)
@@ -122,7 +122,7 @@ namespace PDFSigningApp
             // When ClientOnlyCheckBoxFields is set, the boxes here cannot be clicked and only
             // change from code.
             checkBox.IsHitTestVisible = !AppSettingsData.ClientOnlyCheckBoxFields;
-            checkBox.Checked += (RoutedEventHandler)((o, e) =>
+            checkBox.Checked += (o, e) =>
             {
                 if (this.m_isReadonlyCheckBox)
                     return;
@@ -139,19 +139,19 @@ namespace PDFSigningApp
                 {
                     // Setting IsChecked to false on other boxes raises their Unchecked handlers
                     // too, and each of them reports its own change.
-                    this.m_checkBoxField2CheckBox[checkBoxField].IsChecked = new bool?(false);
+                    this.m_checkBoxField2CheckBox[checkBoxField].IsChecked = false;
                     checkBoxField.IsChecked = false;
                 }
                 foreach (var checkBoxField in checkBoxGroup.Fields.Where(a => a.Subname == checkFieldPosition.Subname))
                 {
-                    this.m_checkBoxField2CheckBox[checkBoxField].IsChecked = new bool?(true);
+                    this.m_checkBoxField2CheckBox[checkBoxField].IsChecked = true;
                     checkBoxField.IsChecked = true;
                 }
                 this.m_clientDocWindow.SetCheckBoxValue(checkFieldPosition.ID, true);
-                OnCheckBoxFieldValueChanged?.Invoke((checkBoxGroup.Name), checkFieldPosition.Subname);
-            });
+                OnCheckBoxFieldValueChanged?.Invoke(checkBoxGroup.Name, checkFieldPosition.Subname);
+            };
 
-            checkBox.Unchecked += (RoutedEventHandler)((o, e) =>
+            checkBox.Unchecked += (o, e) =>
             {
                 if (!m_isAltMode)
                     this.m_clientDocWindow.Show();
@@ -166,12 +166,12 @@ namespace PDFSigningApp
                 var checkBoxGroup = this.m_checkBoxField2CheckBoxGroup[checkFieldPosition];
                 foreach (var checkBoxField in checkBoxGroup.Fields.Where(a => a.Subname == checkFieldPosition.Subname))
                 {
-                    this.m_checkBoxField2CheckBox[checkBoxField].IsChecked = new bool?(false);
+                    this.m_checkBoxField2CheckBox[checkBoxField].IsChecked = false;
                     checkBoxField.IsChecked = false;
                 }
                 // An empty string as the value reports that the field is now unchecked.
-                OnCheckBoxFieldValueChanged?.Invoke((checkFieldPosition.Name), (string.Empty));
-            });
+                OnCheckBoxFieldValueChanged?.Invoke(checkFieldPosition.Name, string.Empty);
+            };
         }
 
         private void UserControl_Unloaded(object sender, System.Windows.RoutedEventArgs a)

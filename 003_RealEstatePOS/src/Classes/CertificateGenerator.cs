@@ -89,8 +89,7 @@ namespace RealEstatePOS.Classes
                 {
                     // Whoever loads these bytes must use the same password.
                     pkcsStore.Save(msStore, "123456".ToCharArray(), new SecureRandom());
-                    byte[] bytes = msStore.ToArray();
-                    return bytes;
+                    return msStore.ToArray();
                 }
             }
             catch (Exception e)

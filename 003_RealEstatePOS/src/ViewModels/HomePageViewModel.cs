@@ -80,13 +80,11 @@ namespace RealEstatePOS.ViewModels
             // every adapter that is up, other than loopback, is searched.
             if (_configService.ReadBool("SearchAllAdapters", false) == false)
             {
-                Func<NetworkInterface, bool> f1 = (NetworkInterface i) => i.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 && i.OperationalStatus == OperationalStatus.Up;
-                return f1;
+                return i => i.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 && i.OperationalStatus == OperationalStatus.Up;
             }
             else
             {
-                Func<NetworkInterface, bool> f0 = (NetworkInterface i) => i.NetworkInterfaceType != NetworkInterfaceType.Loopback && i.OperationalStatus == OperationalStatus.Up;
-                return f0;
+                return i => i.NetworkInterfaceType != NetworkInterfaceType.Loopback && i.OperationalStatus == OperationalStatus.Up;
             }
         }
 

@@ -177,7 +177,7 @@ namespace PDFSigningApp.Classes
         {
             // A certificate whose subject and issuer strings match is treated as self-signed and
             // forms its own chain. It is neither cached nor looked up.
-            if (((System.Object)xcer.SubjectDN).ToString() == ((System.Object)xcer.IssuerDN).ToString())
+            if (xcer.SubjectDN.ToString() == xcer.IssuerDN.ToString())
                 return new List<Org.BouncyCastle.X509.X509Certificate>() { xcer };
 
             var thumb = GetThumbprint(xcer);

@@ -204,8 +204,7 @@ namespace PDFSigningApp.Classes.PdfScan
 
     public int DeletePages(int startPage, int pageCount)
     {
-      var result = pdflib.DeletePages(startPage, pageCount);
-      return result;
+      return pdflib.DeletePages(startPage, pageCount);
     }
 
     /// <summary>
@@ -362,8 +361,7 @@ namespace PDFSigningApp.Classes.PdfScan
       // Requests page text as a single delimited stream, which GetPlaceHolderPositions parses as
       // CSV rows.
       var returnValueSingleStream = 4;
-      var text = pdflib.GetPageText(returnValueSingleStream);
-      return text;
+      return pdflib.GetPageText(returnValueSingleStream);
     }
 
     /// <summary>
@@ -669,8 +667,7 @@ namespace PDFSigningApp.Classes.PdfScan
       {
         pdflib.RenderAsMultipageTIFFToFile(dpi, "1-" + pdflib.PageCount(), 0, 0, (string)tf);
 
-        var result = File.ReadAllBytes((string)tf);
-        return result;
+        return File.ReadAllBytes((string)tf);
       }
     }
 
@@ -736,8 +733,7 @@ namespace PDFSigningApp.Classes.PdfScan
         return null;
       }
 
-      var ret = File.ReadAllBytes((string)retFile);
-      return ret;
+      return File.ReadAllBytes((string)retFile);
     }
 
     /// <summary>

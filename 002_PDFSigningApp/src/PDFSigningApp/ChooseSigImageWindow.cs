@@ -197,10 +197,10 @@ namespace PDFSigningApp
                             // old one.
                             try { store.DeleteFile("selected_image.txt"); } catch { }
                             IsolatedStorageFileStream iss = store.OpenFile("selected_image.txt", FileMode.OpenOrCreate, FileAccess.ReadWrite);
-                            using (StreamWriter isreader = new StreamWriter(iss))
+                            using (StreamWriter iswriter = new StreamWriter(iss))
                             {
-                                isreader.Write(selectedimage);
-                                isreader.Close();
+                                iswriter.Write(selectedimage);
+                                iswriter.Close();
                                 store.Close();
                             }
                         }

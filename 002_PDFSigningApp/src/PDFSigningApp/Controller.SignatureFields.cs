@@ -492,13 +492,13 @@ namespace PDFSigningApp
             // set. An image background has no Background.Color to animate.
             if (this._defaultSignatureBackground == null && !this._signature2background.ContainsKey(((SignaturePosition)sigButton.Tag).Name))
             {
-              ColorAnimation animation2 = new ColorAnimation(Colors.Red, Colors.White, new Duration(TimeSpan.FromSeconds(2)));
-              Storyboard.SetTarget(animation2, sigButton);
-              Storyboard.SetTargetProperty(animation2, new PropertyPath("Background.Color"));
-              Storyboard storyboard2 = new Storyboard();
-              storyboard2.Children.Add(animation2);
+              ColorAnimation flashAnimation = new ColorAnimation(Colors.Red, Colors.White, new Duration(TimeSpan.FromSeconds(2)));
+              Storyboard.SetTarget(flashAnimation, sigButton);
+              Storyboard.SetTargetProperty(flashAnimation, new PropertyPath("Background.Color"));
+              Storyboard flashStoryboard = new Storyboard();
+              flashStoryboard.Children.Add(flashAnimation);
 
-              storyboard2.Begin();
+              flashStoryboard.Begin();
             }
           }
           catch (Exception ex)
@@ -527,13 +527,13 @@ namespace PDFSigningApp
           }
 
           scrollVwr.ScrollToVerticalOffset(scrollTo);
-          ColorAnimation animation2 = new ColorAnimation(Colors.Red, Colors.White, new Duration(TimeSpan.FromSeconds(2)));
-          Storyboard.SetTarget(animation2, sigButton);
-          Storyboard.SetTargetProperty(animation2, new PropertyPath("Background.Color"));
-          Storyboard storyboard2 = new Storyboard();
-          storyboard2.Children.Add(animation2);
+          ColorAnimation flashAnimation = new ColorAnimation(Colors.Red, Colors.White, new Duration(TimeSpan.FromSeconds(2)));
+          Storyboard.SetTarget(flashAnimation, sigButton);
+          Storyboard.SetTargetProperty(flashAnimation, new PropertyPath("Background.Color"));
+          Storyboard flashStoryboard = new Storyboard();
+          flashStoryboard.Children.Add(flashAnimation);
 
-          storyboard2.Begin();
+          flashStoryboard.Begin();
         }
         catch (Exception ex)
         {

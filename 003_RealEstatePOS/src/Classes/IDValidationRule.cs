@@ -44,14 +44,14 @@ namespace RealEstatePOS.Classes
                 // 8*2=16 becomes 1+6=7.
                 for (int i = 0; i < 9; i++) s2[i] = (s1[i] / 10) + (s1[i] % 10);
 
-                int Action = 0;
+                int sum = 0;
 
-                for (int i = 0; i < 9; i++) Action += s2[i];
+                for (int i = 0; i < 9; i++) sum += s2[i];
 
                 // For example, "000000018" gives 0+...+1+8=9 and is invalid. "000000026" gives
                 // 2+(6*1)... weights 2 and 1 on the last two positions give 2*2=4 and 6, totalling
                 // 10, so it is valid.
-                if (Action % 10 == 0)
+                if (sum % 10 == 0)
                 {
                     return ValidationResult.ValidResult;
                 }

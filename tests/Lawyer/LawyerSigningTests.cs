@@ -28,7 +28,7 @@ using Xunit;
 namespace RealEstatePOS.Tests.Lawyer
 {
     /// <summary>
-    /// P7: the lawyer's certificate, details and signature, with a timestamp from the timestamp
+    /// The lawyer's certificate, details and signature, with a timestamp from the timestamp
     /// stand-in on 127.0.0.1.
     /// </summary>
     [Collection("pdf library")]
@@ -74,7 +74,7 @@ namespace RealEstatePOS.Tests.Lawyer
         }
 
         [Fact]
-        public void P7_the_lawyer_signature_verifies_names_the_lawyer_and_carries_a_timestamp()
+        public void The_lawyer_signature_verifies_names_the_lawyer_and_carries_a_timestamp()
         {
             ProgramSettings.Set("timestamp.url", TsaUrl);
             var certificate = LawyerCertificate();

@@ -15,7 +15,7 @@ using Xunit;
 namespace RealEstatePOS.Tests.License
 {
     /// <summary>
-    /// Jobs L1-L6 through Manager, against the licence server stand-in. No licence can pass the
+    /// The licence through Manager, against the licence server stand-in. No licence can pass the
     /// signature check, so where a job needs a licence the test stores the rows that an activation
     /// would have stored.
     /// </summary>
@@ -63,7 +63,7 @@ namespace RealEstatePOS.Tests.License
         }
 
         [Fact]
-        public async Task L1_Init_builds_the_encrypted_request_and_the_refused_send_is_reported()
+        public async Task Init_builds_the_encrypted_request_and_the_refused_send_is_reported()
         {
             var response = await _manager.Init(User, true);
 
@@ -78,7 +78,7 @@ namespace RealEstatePOS.Tests.License
         }
 
         [Fact]
-        public async Task L1_a_bad_ID_number_or_email_is_refused()
+        public async Task A_bad_ID_number_or_email_is_refused()
         {
             Assert.Equal(LicenseStatus.Unverified, (await _manager.Init(new UserInfo { Id = "123456789", Email = "dana@example.com" })).Status);
             Assert.Equal(LicenseStatus.Unverified, (await _manager.Init(new UserInfo { Id = "12345678a", Email = "dana@example.com" })).Status);
@@ -88,7 +88,7 @@ namespace RealEstatePOS.Tests.License
         }
 
         [Fact]
-        public void L2_a_garbled_key_and_a_key_not_signed_by_the_certificate_are_refused()
+        public void A_garbled_key_and_a_key_not_signed_by_the_certificate_are_refused()
         {
             Assert.Equal(LicenseStatus.InputError, _manager.Activate("not a licence key"));
 
@@ -101,7 +101,7 @@ namespace RealEstatePOS.Tests.License
         }
 
         [Fact]
-        public void L2_online_activation_is_refused_by_the_licence_server()
+        public void Online_activation_is_refused_by_the_licence_server()
         {
             var result = _manager.ActivateOnline(new ActivateLicenseRequest { LicenseToActivate = "licence-1", Counters = new string[0], Permissions = new string[0] });
 
@@ -109,7 +109,7 @@ namespace RealEstatePOS.Tests.License
         }
 
         [Fact]
-        public void L3_the_stored_licence_is_checked_for_machine_signature_and_expiry()
+        public void The_stored_licence_is_checked_for_machine_signature_and_expiry()
         {
             StoreLicense();
 
@@ -125,7 +125,7 @@ namespace RealEstatePOS.Tests.License
         }
 
         [Fact]
-        public void L3_an_expired_licence_is_deactivated()
+        public void An_expired_licence_is_deactivated()
         {
             StoreLicense(expiration: DateTime.UtcNow.Date.AddDays(-1), properties: new LicensePropertyDB { Key = "documents", Value = 5 });
 
@@ -135,7 +135,7 @@ namespace RealEstatePOS.Tests.License
         }
 
         [Fact]
-        public void L4_deactivate_with_key_keeps_the_licence_and_marks_it_deactivated()
+        public void Deactivate_with_key_keeps_the_licence_and_marks_it_deactivated()
         {
             StoreLicense();
 
@@ -148,7 +148,7 @@ namespace RealEstatePOS.Tests.License
         }
 
         [Fact]
-        public void L4_deactivate_and_reset_clear_the_licence()
+        public void Deactivate_and_reset_clear_the_licence()
         {
             StoreLicense(properties: new LicensePropertyDB { Key = "documents", Value = 5 });
             Assert.Equal(LicenseStatus.Deactivated, _manager.Reset());
@@ -161,7 +161,7 @@ namespace RealEstatePOS.Tests.License
         }
 
         [Fact]
-        public void L5_counters_count_up_to_their_limit()
+        public void Counters_count_up_to_their_limit()
         {
             StoreLicense(properties: new[]
             {
@@ -186,7 +186,7 @@ namespace RealEstatePOS.Tests.License
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
-        public void L5_a_counter_past_its_period_is_reset_before_it_is_updated(bool shareable)
+        public void A_counter_past_its_period_is_reset_before_it_is_updated(bool shareable)
         {
             StoreLicense(properties: new LicensePropertyDB { Key = "documents", Value = 3, Usage = 3, ResetsEvery = "1w", LastResetDateTime = DateTime.UtcNow.AddDays(-8) });
 
@@ -199,7 +199,7 @@ namespace RealEstatePOS.Tests.License
         }
 
         [Fact]
-        public async Task L6_the_user_of_the_last_request_is_kept()
+        public async Task The_user_of_the_last_request_is_kept()
         {
             await _manager.Init(User);
             await _manager.Init(new UserInfo { Id = "000000018", Company = "Beta", Email = "noa@example.com", Name = "Noa", Phone = "052" });

@@ -15,7 +15,7 @@ using Xunit;
 namespace RealEstatePOS.Tests.Pdf
 {
     /// <summary>
-    /// C12: the IPdf2Img service and the WFController helpers, behind the library's check.
+    /// The IPdf2Img service and the WFController helpers, behind the library's check.
     /// </summary>
     [Collection("pdf library")]
     public class Pdf2ImgTests
@@ -41,7 +41,7 @@ namespace RealEstatePOS.Tests.Pdf
         }
 
         [Fact]
-        public void C12_placeholders_become_signature_fields_named_by_the_callback_and_text_values_are_set()
+        public void Placeholders_become_signature_fields_named_by_the_callback_and_text_values_are_set()
         {
             var pdf = TestPdfs.Lines("Buyer ##123456782## signs", "Seller ## 987654321 ## signs", "חתימת הקונה ##111111118##");
             List<string> found = null;

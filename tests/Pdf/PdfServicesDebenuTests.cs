@@ -11,8 +11,8 @@ using Xunit;
 namespace RealEstatePOS.Tests.Pdf
 {
     /// <summary>
-    /// The PDF engine (C12's PDF side) through PdfServicesDebenu, behind the library's check: what
-    /// the Pdf2Img tests do not reach (rendering, refusals).
+    /// The PDF engine through PdfServicesDebenu, behind the library's check: what the Pdf2Img
+    /// tests do not reach (rendering, refusals).
     /// </summary>
     [Collection("pdf library")]
     public class PdfServicesDebenuTests

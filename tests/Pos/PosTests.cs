@@ -17,8 +17,8 @@ using Xunit;
 namespace RealEstatePOS.Tests.Pos
 {
     /// <summary>
-    /// The program's jobs that run without WPF: P2 (licence), P4 (sale agreement sections), P8
-    /// (lawyers), and the signers' certificates.
+    /// What the program does without WPF: the licence, the sale agreement's sections, the
+    /// lawyers and the signers' certificates.
     /// </summary>
     [Collection("pdf library")]
     public class PosTests
@@ -31,7 +31,7 @@ namespace RealEstatePOS.Tests.Pos
         }
 
         [Fact]
-        public async Task P2_the_licence_is_not_active_and_a_request_is_created()
+        public async Task The_licence_is_not_active_and_a_request_is_created()
         {
             var service = DIContainer.Instance.Value.Resolve<ILicenseService>();
 
@@ -43,7 +43,7 @@ namespace RealEstatePOS.Tests.Pos
         }
 
         [Fact]
-        public void P8_lawyers_are_added_found_updated_and_saved()
+        public void Lawyers_are_added_found_updated_and_saved()
         {
             string folder = LocalServers.TempFolder();
             string configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
@@ -81,7 +81,7 @@ namespace RealEstatePOS.Tests.Pos
         }
 
         [Fact]
-        public void P4_a_sale_agreement_gets_identification_sections_on_new_pages()
+        public void A_sale_agreement_gets_identification_sections_on_new_pages()
         {
             var contract = new PdfReader(TestPdfs.Contract());
 

@@ -11,7 +11,7 @@ using Xunit;
 namespace RealEstatePOS.Tests.Tablet
 {
     /// <summary>
-    /// C7, C8: the tablet client classes against the tablet stand-in on 127.0.0.1. Calls and
+    /// The tablet client classes against the tablet stand-in on 127.0.0.1. Calls and
     /// events that carry WPF images (page pictures, the signature image) run on Windows only.
     /// </summary>
     public class TabletClientTests : IDisposable
@@ -49,7 +49,7 @@ namespace RealEstatePOS.Tests.Tablet
         }
 
         [Fact]
-        public async Task C7_the_connection_opens_authenticates_messages_reach_the_tablet_and_its_answers_come_back_as_events()
+        public async Task The_connection_opens_authenticates_messages_reach_the_tablet_and_its_answers_come_back_as_events()
         {
             await Within(_authenticated);
             var id = Guid.NewGuid();
@@ -82,7 +82,7 @@ namespace RealEstatePOS.Tests.Tablet
         }
 
         [Fact]
-        public async Task C8_a_picture_comes_back_through_the_camera()
+        public async Task A_picture_comes_back_through_the_camera()
         {
             var picture = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
             _client.IClientCamera_OnPictureTaken += bytes => picture.TrySetResult(bytes);
@@ -95,7 +95,7 @@ namespace RealEstatePOS.Tests.Tablet
         }
 
         [Fact]
-        public async Task C7_closing_the_connection_raises_closed()
+        public async Task Closing_the_connection_raises_closed()
         {
             var closed = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             _client.Closed_ClientConnection += () => closed.TrySetResult(true);

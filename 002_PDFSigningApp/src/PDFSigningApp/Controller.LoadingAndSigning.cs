@@ -93,7 +93,7 @@ namespace PDFSigningApp
 
                     // m_maxWidth is the widest page seen while scanning; the client document
                     // window is sized to match so coordinates sent to it line up with this panel.
-                    pnlViewer.Width = m_maxWidth + 10; //add a little for margins
+                    pnlViewer.Width = m_maxWidth + PAGE_GAP; //add a little for margins
                     m_clientDocWindow.SetPanelWidth(pnlViewer.Width);
 
                     try
